@@ -1,0 +1,9 @@
+namespace PlcMiddleware.Core.Enums
+{
+    public enum AccessMode
+    {
+        ReadOnly,
+        WriteOnly,
+        ReadWrite
+    }
+}

@@ -1,0 +1,10 @@
+namespace PlcMiddleware.Core.Interfaces.Governance;
+
+/// <summary>
+/// Represents the decision made by the policy engine.
+/// </summary>
+public record PolicyDecision(
+    bool Allowed,
+    string? Reason = null,
+    bool RequiresConfirmation = false,
+    bool RequiresOwnership = false);
