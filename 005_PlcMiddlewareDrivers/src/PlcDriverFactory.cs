@@ -61,23 +61,23 @@ public class PlcDriverFactory : IPlcDriverFactory
     {
         // 1. Siemens S7
         var siemensLogger = _loggerFactory.CreateLogger<SiemensS7Driver>();
-        RegisterDriver(PlcType.Siemens_S7, new SiemensS7Driver(siemensLogger));
+        RegisterDriver(PlcType.SiemensS7, new SiemensS7Driver(siemensLogger));
 
         // 2. Modbus TCP
         var modbusLogger = _loggerFactory.CreateLogger<ModbusTcpDriver>();
-        RegisterDriver(PlcType.Modbus_TCP, new ModbusTcpDriver(modbusLogger));
+        RegisterDriver(PlcType.ModbusTcp, new ModbusTcpDriver(modbusLogger));
 
         // 3. Allen-Bradley EtherNet/IP
         var allenBradleyLogger = _loggerFactory.CreateLogger<AllenBradleyEtherNetIpDriver>();
-        RegisterDriver(PlcType.AllenBradley_EIP, new AllenBradleyEtherNetIpDriver(allenBradleyLogger));
+        RegisterDriver(PlcType.AllenBradley, new AllenBradleyEtherNetIpDriver(allenBradleyLogger));
 
         // 4. Beckhoff ADS
         var beckhoffLogger = _loggerFactory.CreateLogger<BeckhoffAdsDriver>();
-        RegisterDriver(PlcType.Beckhoff_ADS, new BeckhoffAdsDriver(beckhoffLogger));
+        RegisterDriver(PlcType.BeckhoffAds, new BeckhoffAdsDriver(beckhoffLogger));
 
         // 5. BACnet/IP - BMS de edificios
         var bacnetLogger = _loggerFactory.CreateLogger<BacnetIpDriver>();
-        RegisterDriver(PlcType.Bacnet_IP, new BacnetIpDriver(bacnetLogger));
+        RegisterDriver(PlcType.BacnetIp, new BacnetIpDriver(bacnetLogger));
 
         _logger.LogInformation("Drivers nativos registrados: {Count}", _drivers.Count);
     }

@@ -66,7 +66,7 @@ public class CommandsController : ControllerBase
             var policyDecision = await _policyEvaluator.CanWriteAsync(
                 request.PlcId,
                 request.TagName,
-                IngressMode.InProcess,
+                IngressMode.Rest,
                 ct);
 
             if (!policyDecision.Allowed)
@@ -82,13 +82,13 @@ public class CommandsController : ControllerBase
             // Crear DTO de dominio
             var command = new WriteCommand(
                 CorrelationId: Guid.NewGuid().ToString("N"),
-                CreatedAtUtc: DateTime.UtcNow,
+                IssuedAtUtc: DateTime.UtcNow,
                 PlcId: request.PlcId,
                 TagName: request.TagName,
                 Value: request.Value,
-                Ingress: IngressMode.InProcess,
-                UserName: User.Identity?.Name ?? "Anonymous",
-                ClientIp: User.GetIntegrationClientId() ?? HttpContext.Connection.RemoteIpAddress?.ToString() ?? "Unknown",
+                IngressMode: IngressMode.Rest,
+                IssuedBy: User.Identity?.Name ?? "Anonymous",
+                ClientId: User.GetIntegrationClientId() ?? HttpContext.Connection.RemoteIpAddress?.ToString() ?? "Unknown",
                 IdempotencyKey: request.IdempotencyKey);
 
             // Enviar comando
@@ -100,7 +100,7 @@ public class CommandsController : ControllerBase
                 CorrelationId = result.CorrelationId,
                 Status = result.Status.ToString(),
                 Message = GetStatusMessage(result),
-                ConfirmationToken = result.Status == CommandStatus.RequiresConfirmation
+                ConfirmationToken = result.Status == CommandStatus.PendingConfirmation
                     ? result.FailureReason
                     : null,
                 SubmittedAtUtc = result.CreatedAtUtc
@@ -253,9 +253,9 @@ public class CommandsController : ControllerBase
         return result.Status switch
         {
             CommandStatus.Accepted => "Comando aceptado y encolado para ejecución",
-            CommandStatus.RequiresConfirmation => "Comando requiere confirmación del usuario",
-            CommandStatus.InFlight => "Comando en proceso de ejecución",
-            CommandStatus.Success => "Comando ejecutado exitosamente",
+            CommandStatus.PendingConfirmation => "Comando requiere confirmación del usuario",
+            CommandStatus.Executing => "Comando en proceso de ejecución",
+            CommandStatus.Applied => "Comando ejecutado exitosamente",
             CommandStatus.Failed => $"Comando falló: {result.FailureReason}",
             CommandStatus.Rejected => $"Comando rechazado: {result.FailureReason}",
             CommandStatus.TimedOut => "Timeout esperando ACK del PLC",

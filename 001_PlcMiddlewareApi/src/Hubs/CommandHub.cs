@@ -2,7 +2,6 @@ using PlcMiddleware.Api.Authentication;
 using PlcMiddleware.Api.DTOs.Requests;
 using PlcMiddleware.Api.DTOs.Responses;
 using PlcMiddleware.Core.Enums;
-using PlcMiddleware.Core.Governance;
 using PlcMiddleware.Core.Interfaces.Commands;
 using PlcMiddleware.Core.Interfaces.Governance;
 using PlcMiddleware.Core.Interfaces.Services;
@@ -77,7 +76,7 @@ public class CommandHub : Hub
             var policyDecision = await _policyEvaluator.CanWriteAsync(
                 request.PlcId,
                 request.TagName,
-                IngressMode.Discrete,
+                IngressMode.SignalR,
                 Context.ConnectionAborted);
 
             if (!policyDecision.Allowed)
@@ -94,12 +93,12 @@ public class CommandHub : Hub
             // Crear el comando
             var command = new WriteCommand(
                 CorrelationId: Guid.NewGuid().ToString("N"),
-                ReceivedAtUtc: DateTime.UtcNow,
+                IssuedAtUtc: DateTime.UtcNow,
                 PlcId: request.PlcId,
                 TagName: request.TagName,
                 Value: request.Value,
-                IngressMode: IngressMode.Discrete,
-                UserId: Context.User?.Identity?.Name ?? "Anonymous",
+                IngressMode: IngressMode.SignalR,
+                IssuedBy: Context.User?.Identity?.Name ?? "Anonymous",
                 ClientId: GetClientId(),
                 IdempotencyKey: null
             );
@@ -116,7 +115,7 @@ public class CommandHub : Hub
                 CorrelationId = result.CorrelationId,
                 Status = result.Status.ToString(),
                 Message = GetStatusMessage(result),
-                ConfirmationToken = result.Status == CommandStatus.RequiresConfirmation
+                ConfirmationToken = result.Status == CommandStatus.PendingConfirmation
                     ? result.FailureReason
                     : null,
                 ErrorCode = result.Status == CommandStatus.Rejected || result.Status == CommandStatus.Failed
@@ -214,9 +213,9 @@ public class CommandHub : Hub
 
             var result = await _ownershipService.AcquireAsync(
                 plcId: plcId,
-                controlKey: controlKey,
+                tagOrGroupKey: controlKey,
                 clientId: GetClientId(),
-                userId: Context.User?.Identity?.Name ?? "Anonymous",
+                issuedBy: Context.User?.Identity?.Name ?? "Anonymous",
                 ct: Context.ConnectionAborted);
 
             // Agregar cliente a grupo correspondiente
@@ -330,7 +329,7 @@ public class CommandHub : Hub
             var policyDecision = await _policyEvaluator.CanWriteAsync(
                 request.PlcId,
                 request.TagName,
-                IngressMode.Discrete,
+                IngressMode.SignalR,
                 Context.ConnectionAborted);
 
             if (!policyDecision.Allowed)
@@ -424,7 +423,7 @@ public class CommandHub : Hub
         return result.Status switch
         {
             CommandStatus.Accepted => "Comando aceptado",
-            CommandStatus.RequiresConfirmation => "Requiere confirmación",
+            CommandStatus.PendingConfirmation => "Requiere confirmación",
             CommandStatus.Executing => "Ejecutando",
             CommandStatus.Applied => "Aplicado exitosamente",
             CommandStatus.Failed => result.FailureReason ?? "Falló",

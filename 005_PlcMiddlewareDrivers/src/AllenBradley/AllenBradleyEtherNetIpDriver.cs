@@ -172,15 +172,15 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
         {
             return new DriverWriteResult(
                 Success: false,
-                ErrorCode: "NOT_CONNECTED",
-                ErrorDescription: "PLC Allen-Bradley no conectado",
+                FailureCode: "NOT_CONNECTED",
+                FailureReason: "PLC Allen-Bradley no conectado",
                 WriteTimestamp: DateTime.UtcNow);
         }
 
         try
         {
             await WriteSingleAsync(state, request, ct);
-            return new DriverWriteResult(Success: true, ErrorCode: null, ErrorDescription: null, WriteTimestamp: DateTime.UtcNow);
+            return new DriverWriteResult(Success: true, FailureCode: null, FailureReason: null, WriteTimestamp: DateTime.UtcNow);
         }
         catch (Exception ex)
         {
@@ -188,8 +188,8 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
             _logger.LogError(ex, "Error escribiendo tag Allen-Bradley {TagName} de PLC {PlcId}", request.TagName, plcId);
             return new DriverWriteResult(
                 Success: false,
-                ErrorCode: "WRITE_FAILED",
-                ErrorDescription: ex.Message,
+                FailureCode: "WRITE_FAILED",
+                FailureReason: ex.Message,
                 WriteTimestamp: DateTime.UtcNow);
         }
     }
@@ -228,12 +228,12 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
     {
         return request.DataType switch
         {
-            CoreDataType.Boolean => await ReadTagAsync<TagBool, bool>(state, request.Address, ct),
+            CoreDataType.Bool => await ReadTagAsync<TagBool, bool>(state, request.Address, ct),
             CoreDataType.Int16 => await ReadTagAsync<TagInt, short>(state, request.Address, ct),
             CoreDataType.UInt16 => unchecked((ushort)await ReadTagAsync<TagInt, short>(state, request.Address, ct)),
             CoreDataType.Int32 => await ReadTagAsync<TagDint, int>(state, request.Address, ct),
             CoreDataType.UInt32 => unchecked((uint)await ReadTagAsync<TagDint, int>(state, request.Address, ct)),
-            CoreDataType.Float => await ReadTagAsync<TagReal, float>(state, request.Address, ct),
+            CoreDataType.Real => await ReadTagAsync<TagReal, float>(state, request.Address, ct),
             CoreDataType.Double => await ReadTagAsync<TagLreal, double>(state, request.Address, ct),
             CoreDataType.String => throw new NotSupportedException("Allen-Bradley String no esta soportado todavia"),
             _ => throw new NotSupportedException($"DataType no soportado: {request.DataType}")
@@ -247,7 +247,7 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
     {
         switch (request.DataType)
         {
-            case CoreDataType.Boolean:
+            case CoreDataType.Bool:
                 await WriteTagAsync<TagBool, bool>(state, request.Address, Convert.ToBoolean(request.Value), ct);
                 break;
             case CoreDataType.Int16:
@@ -264,7 +264,7 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
             case CoreDataType.UInt32:
                 await WriteTagAsync<TagDint, int>(state, request.Address, unchecked((int)Convert.ToUInt32(request.Value)), ct);
                 break;
-            case CoreDataType.Float:
+            case CoreDataType.Real:
                 await WriteTagAsync<TagReal, float>(state, request.Address, Convert.ToSingle(request.Value), ct);
                 break;
             case CoreDataType.Double:
@@ -346,7 +346,7 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
     /// </summary>
     private static object GetDefaultValue(CoreDataType dt) => dt switch
     {
-        CoreDataType.Boolean => false,
+        CoreDataType.Bool => false,
         CoreDataType.String => string.Empty,
         _ => 0
     };

@@ -480,7 +480,7 @@ public sealed partial class BacnetIpDriver : IPlcDriver, IBacnetDiagnosticsDrive
             DataType.UInt16 => Convert.ToUInt16(value),
             DataType.Int32 => Convert.ToInt32(value),
             DataType.UInt32 => Convert.ToUInt32(value),
-            DataType.Float => Convert.ToSingle(value),
+            DataType.Real => Convert.ToSingle(value),
             DataType.Double => Convert.ToDouble(value),
             DataType.String => Convert.ToString(value) ?? string.Empty,
             _ => throw new NotSupportedException($"DataType no soportado: {dataType}")

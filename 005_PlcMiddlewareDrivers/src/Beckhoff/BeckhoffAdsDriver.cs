@@ -23,7 +23,7 @@ public sealed class BeckhoffAdsDriver : IPlcDriver
         _logger = logger;
     }
 
-    public PlcType PlcType => PlcType.Beckhoff;
+    public PlcType PlcType => PlcType.BeckhoffAds;
 
     public async Task ConnectAsync(PlcConfiguration plc, CancellationToken ct)
     {
@@ -140,7 +140,7 @@ public sealed class BeckhoffAdsDriver : IPlcDriver
                     _logger.LogWarning(ex, "Error leyendo tag Beckhoff ADS {TagName} de PLC {PlcId}", tag.TagName, plcId);
                     // A failed tag still yields one entry, so the result has one value per
                     // requested tag in request order.
-                    values.Add(new TagValue(tag.TagName, GetDefaultValue(tag.DataType), Quality.BadCommunicationError, readTime));
+                    values.Add(new TagValue(tag.TagName, GetDefaultValue(tag.DataType), Quality.Bad, readTime));
                 }
             }
         }
@@ -224,7 +224,7 @@ public sealed class BeckhoffAdsDriver : IPlcDriver
                 DataType.UInt16 => client.ReadAny<ushort>(handle),
                 DataType.Int32 => client.ReadAny<int>(handle),
                 DataType.UInt32 => client.ReadAny<uint>(handle),
-                DataType.Float => client.ReadAny<float>(handle),
+                DataType.Real => client.ReadAny<float>(handle),
                 DataType.Double => client.ReadAny<double>(handle),
                 DataType.String => throw new NotSupportedException("Beckhoff ADS String no esta soportado todavia"),
                 _ => throw new NotSupportedException($"DataType no soportado: {request.DataType}")
@@ -250,7 +250,7 @@ public sealed class BeckhoffAdsDriver : IPlcDriver
                 DataType.UInt16 => Convert.ToUInt16(request.Value),
                 DataType.Int32 => Convert.ToInt32(request.Value),
                 DataType.UInt32 => Convert.ToUInt32(request.Value),
-                DataType.Float => Convert.ToSingle(request.Value),
+                DataType.Real => Convert.ToSingle(request.Value),
                 DataType.Double => Convert.ToDouble(request.Value),
                 DataType.String => throw new NotSupportedException("Beckhoff ADS String no esta soportado todavia"),
                 _ => throw new NotSupportedException($"DataType no soportado: {request.DataType}")

@@ -143,8 +143,8 @@ public static class ModbusAddressParser
             DataType.UInt16 => 1,
             DataType.Int32 => 2,
             DataType.UInt32 => 2,
-            DataType.Float32 => 2,
-            DataType.Float64 => 4,
+            DataType.Real => 2,
+            DataType.Double => 4,
             DataType.String => (ushort)Math.Max(1,
                 explicitLengthRegisters ?? settings.DefaultStringLengthRegisters),
             _ => throw new ArgumentOutOfRangeException(nameof(dataType), dataType, "Unsupported data type")

@@ -81,9 +81,9 @@ public static class ModbusDataTypeMapper
             DataType.UInt16 => BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(0, 2)),
             DataType.Int32 => BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(0, 4)),
             DataType.UInt32 => BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(0, 4)),
-            DataType.Float32 => BitConverter.Int32BitsToSingle(
+            DataType.Real => BitConverter.Int32BitsToSingle(
                 BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(0, 4))),
-            DataType.Float64 => BitConverter.Int64BitsToDouble(
+            DataType.Double => BitConverter.Int64BitsToDouble(
                 BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(0, 8))),
             _ => throw new ArgumentOutOfRangeException(nameof(dataType), dataType, "Unsupported data type")
         };
@@ -129,8 +129,8 @@ public static class ModbusDataTypeMapper
             DataType.UInt16 => WriteUInt16(Convert.ToUInt16(value)),
             DataType.Int32 => WriteInt32(Convert.ToInt32(value)),
             DataType.UInt32 => WriteUInt32(Convert.ToUInt32(value)),
-            DataType.Float32 => WriteInt32(BitConverter.SingleToInt32Bits(Convert.ToSingle(value))),
-            DataType.Float64 => WriteInt64(BitConverter.DoubleToInt64Bits(Convert.ToDouble(value))),
+            DataType.Real => WriteInt32(BitConverter.SingleToInt32Bits(Convert.ToSingle(value))),
+            DataType.Double => WriteInt64(BitConverter.DoubleToInt64Bits(Convert.ToDouble(value))),
             _ => throw new ArgumentOutOfRangeException(nameof(dataType), dataType, "Unsupported data type")
         };
 

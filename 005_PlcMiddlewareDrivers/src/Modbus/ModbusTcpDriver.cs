@@ -17,7 +17,7 @@ namespace PlcMiddleware.Drivers.Modbus;
 public sealed class ModbusTcpDriver : IPlcDriver
 {
     private readonly ILogger<ModbusTcpDriver> _logger;
-    public PlcType PlcType => PlcType.ModbusTCP;
+    public PlcType PlcType => PlcType.ModbusTcp;
 
     /// <summary>
     /// One entry per PLC id; reconnecting replaces the entry after disposing the old one.

@@ -16,12 +16,12 @@ public static class SiemensDataTypeMapper
         // can be picked out afterwards.
         return dataType switch
         {
-            DataType.Boolean => 1, // 1 bit pero leemos 1 byte
+            DataType.Bool => 1, // 1 bit pero leemos 1 byte
             DataType.Int16 => 2,
             DataType.UInt16 => 2,
             DataType.Int32 => 4,
             DataType.UInt32 => 4,
-            DataType.Float => 4,
+            DataType.Real => 4,
             DataType.Double => 8,
             DataType.String => -1, // Variable
             _ => throw new ArgumentException($"Tipo de dato no soportado: {dataType}")
@@ -37,12 +37,12 @@ public static class SiemensDataTypeMapper
         // Boolean. Every multi-byte type is decoded big-endian, the byte order S7 uses.
         return dataType switch
         {
-            DataType.Boolean => GetBit(data, startByte, bitOffset),
+            DataType.Bool => GetBit(data, startByte, bitOffset),
             DataType.Int16 => GetInt16(data, startByte),
             DataType.UInt16 => GetUInt16(data, startByte),
             DataType.Int32 => GetInt32(data, startByte),
             DataType.UInt32 => GetUInt32(data, startByte),
-            DataType.Float => GetReal(data, startByte),
+            DataType.Real => GetReal(data, startByte),
             DataType.Double => GetDouble(data, startByte),
             DataType.String => GetString(data, startByte),
             _ => throw new ArgumentException($"Tipo de dato no soportado: {dataType}")
@@ -56,12 +56,12 @@ public static class SiemensDataTypeMapper
     {
         return dataType switch
         {
-            DataType.Boolean => SetBit(Convert.ToBoolean(value)),
+            DataType.Bool => SetBit(Convert.ToBoolean(value)),
             DataType.Int16 => SetInt16(Convert.ToInt16(value)),
             DataType.UInt16 => SetUInt16(Convert.ToUInt16(value)),
             DataType.Int32 => SetInt32(Convert.ToInt32(value)),
             DataType.UInt32 => SetUInt32(Convert.ToUInt32(value)),
-            DataType.Float => SetReal(Convert.ToSingle(value)),
+            DataType.Real => SetReal(Convert.ToSingle(value)),
             DataType.Double => SetDouble(Convert.ToDouble(value)),
             DataType.String => SetString(value.ToString() ?? string.Empty),
             _ => throw new ArgumentException($"Tipo de dato no soportado: {dataType}")

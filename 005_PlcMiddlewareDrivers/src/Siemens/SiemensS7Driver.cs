@@ -24,7 +24,7 @@ public class SiemensS7Driver : IPlcDriver
     private readonly ConcurrentDictionary<string, PlcConfiguration> _configurations;
     private readonly ConcurrentDictionary<string, DateTime> _lastConnectAttempt;
 
-    public PlcType PlcType => PlcType.Siemens_S7;
+    public PlcType PlcType => PlcType.SiemensS7;
 
     public SiemensS7Driver(ILogger<SiemensS7Driver> logger)
     {
@@ -259,7 +259,7 @@ public class SiemensS7Driver : IPlcDriver
         var (area, dbNumber, offset, bitOffset, _) = S7AddressParser.Parse(tag.Address, tag.DataType);
 
         // Convertir el valor al tipo de dato correcto
-        if (tag.DataType == PlcMiddleware.Core.Enums.DataType.Boolean)
+        if (tag.DataType == PlcMiddleware.Core.Enums.DataType.Bool)
         {
             await WriteBitAsync(plc, area, dbNumber, offset, bitOffset, Convert.ToBoolean(tag.Value), ct);
         }

@@ -130,7 +130,7 @@ namespace PlcMiddleware.Services.Commands
             var writeRequest = new TagWriteRequest(
                 TagName: "HandshakeSequence",
                 Address: address,
-                DataType: DataType.UDInt,
+                DataType: DataType.UInt32,
                 Value: sequenceNumber
             );
             
@@ -172,7 +172,7 @@ namespace PlcMiddleware.Services.Commands
                     var readRequests = new List<TagReadRequest>
                     {
                         new(TagName: "HandshakeAckBit", Address: ackBitAddress, DataType: DataType.Bool),
-                        new(TagName: "HandshakeAckSequence", Address: ackSequenceAddress, DataType: DataType.UDInt)
+                        new(TagName: "HandshakeAckSequence", Address: ackSequenceAddress, DataType: DataType.UInt32)
                     };
                     
                     var results = await driver.ReadAsync(plcId, readRequests, ct);

@@ -341,7 +341,7 @@ public class CommandPipeline : ICommandPipeline
             // cancelled. Its other fields are empty, so AddOrUpdate overwrites the stored PLC, tag
             // and value with empty values.
             var statusEntity = CreateCommandStatusEntity(
-                new WriteCommand(correlationId, DateTime.UtcNow, "", "", "", IngressMode.Api, cancelledBy, "", null),
+                new WriteCommand(correlationId, DateTime.UtcNow, "", "", "", IngressMode.Rest, cancelledBy, "", null),
                 cancelledResult);
 
             await _statusRepository.AddOrUpdateAsync(statusEntity, ct);
@@ -385,7 +385,8 @@ public class CommandPipeline : ICommandPipeline
             DateTime.UtcNow,
             null,
             null,
-            $"Token de confirmación: {token}");
+            $"Token de confirmación: {token}",
+            null);
     }
 
     private WriteResult CreateAcceptedResult(WriteCommand cmd)
@@ -393,7 +394,11 @@ public class CommandPipeline : ICommandPipeline
         return new WriteResult(
             cmd.CorrelationId,
             CommandStatus.Accepted,
-            DateTime.UtcNow);
+            DateTime.UtcNow,
+            null,
+            null,
+            null,
+            null);
     }
 
     private WriteResult CreateErrorResult(WriteCommand cmd, CommandStatus status, string errorCode, string errorMessage)

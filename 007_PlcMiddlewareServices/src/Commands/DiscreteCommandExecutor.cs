@@ -50,14 +50,14 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
             // the failures after the write.
             if (plc is null)
             {
-                return CreateErrorResult(cmd, CommandStatus.Error, "PLC_NOT_FOUND",
+                return CreateErrorResult(cmd, CommandStatus.Failed, "PLC_NOT_FOUND",
                     "PLC no encontrado", startTime);
             }
 
             var tag = await _configManager.GetTagConfigurationAsync(cmd.PlcId, cmd.TagName, ct);
             if (tag is null)
             {
-                return CreateErrorResult(cmd, CommandStatus.Error, "TAG_NOT_FOUND",
+                return CreateErrorResult(cmd, CommandStatus.Failed, "TAG_NOT_FOUND",
                     "Tag no encontrado", startTime);
             }
 
@@ -81,7 +81,7 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "No se pudo conectar al PLC {PlcId}", plc.Id);
-                    return CreateErrorResult(cmd, CommandStatus.Error, "PLC_NOT_CONNECTED",
+                    return CreateErrorResult(cmd, CommandStatus.Failed, "PLC_NOT_CONNECTED",
                         "PLC no está conectado", startTime);
                 }
             }
@@ -92,7 +92,7 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
                 Address: tag.Address,
                 DataType: tag.DataType,
                 Value: cmd.Value,
-                Priority: tag.WritePolicy.BacnetPriority);
+                BacnetPriority: tag.WritePolicy.BacnetPriority);
 
             _logger.LogDebug(
                 "Escribiendo {TagName} = {Value} en PLC {PlcId}",
@@ -109,7 +109,7 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
                     tag.Name, plc.Id, writeResult.FailureReason);
 
                 // Driver codes and reasons win when present; the fixed codes only fill in nulls.
-                var failResult = CreateErrorResult(cmd, CommandStatus.Error,
+                var failResult = CreateErrorResult(cmd, CommandStatus.Failed,
                     writeResult.FailureCode ?? "WRITE_FAILED",
                     writeResult.FailureReason ?? "Error desconocido",
                     startTime);
@@ -133,7 +133,7 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
                     "No se recibió ACK para comando {CorrelationId}: {Reason}",
                     cmd.CorrelationId, ackResult.FailureReason);
 
-                var failResult = CreateErrorResult(cmd, CommandStatus.Timeout,
+                var failResult = CreateErrorResult(cmd, CommandStatus.TimedOut,
                     ackResult.FailureCode ?? "ACK_FAILED",
                     ackResult.FailureReason ?? "ACK no recibido",
                     startTime);
@@ -148,9 +148,9 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
             // Status Confirmed is only reached after both the write and the ACK succeeded.
             var successResult = new WriteResult(
                 CorrelationId: cmd.CorrelationId,
-                Status: CommandStatus.Confirmed,
-                StartedAt: startTime,
-                CompletedAt: DateTime.UtcNow,
+                Status: CommandStatus.Applied,
+                CreatedAtUtc: startTime,
+                CompletedAtUtc: DateTime.UtcNow,
                 FailureCode: null,
                 FailureReason: null,
                 RoundTripMs: roundTripMs);
@@ -166,7 +166,7 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
         {
             _logger.LogWarning("Comando {CorrelationId} cancelado", cmd.CorrelationId);
 
-            var cancelResult = CreateErrorResult(cmd, CommandStatus.Canceled,
+            var cancelResult = CreateErrorResult(cmd, CommandStatus.Cancelled,
                 "OPERATION_CANCELLED", "Operación cancelada", startTime);
 
             // The same token is passed to auditing; if it is already cancelled the audit write may
@@ -179,7 +179,7 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
             _logger.LogError(ex, "Error ejecutando comando {CorrelationId}", cmd.CorrelationId);
 
             // The exception message goes into FailureReason and the audit log as is.
-            var errorResult = CreateErrorResult(cmd, CommandStatus.Error,
+            var errorResult = CreateErrorResult(cmd, CommandStatus.Failed,
                 "EXECUTION_ERROR", ex.Message, startTime);
 
             await _auditService.LogCommandAsync(cmd, errorResult, ct);
@@ -203,8 +203,8 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
         return new WriteResult(
             CorrelationId: cmd.CorrelationId,
             Status: status,
-            StartedAt: startTime,
-            CompletedAt: DateTime.UtcNow,
+            CreatedAtUtc: startTime,
+            CompletedAtUtc: DateTime.UtcNow,
             FailureCode: errorCode,
             FailureReason: errorMessage,
             RoundTripMs: roundTripMs);

@@ -29,7 +29,7 @@ public class IdempotencyService : IIdempotencyService
             "Middleware:CommandPipeline:Idempotency:DedupeWindowSeconds", 30);
     }
 
-    public async Task<(bool IsDuplicate, string? OriginalCorrelationId)> CheckAsync(
+    public async Task<(bool found, string? existingCorrelationId)> CheckAsync(
         string idempotencyKey,
         CancellationToken ct)
     {

@@ -69,11 +69,11 @@ public class PolicyEngine : IPolicyEngine
         _logger.LogDebug("Comando {CorrelationId} aprobado por políticas", cmd.CorrelationId);
 
         return new PolicyDecision(
-            IsAllowed: true,
-            RequireConfirmation: requireConfirmation,
-            OwnershipRequired: ownershipRequired,
-            ErrorCode: null,
-            ErrorReason: null);
+            Allowed: true,
+            RequiresConfirmation: requireConfirmation,
+            RequiresOwnership: ownershipRequired,
+            FailureCode: null,
+            FailureReason: null);
     }
 
     private bool HasPermission(ClaimsPrincipal user, PermissionsPolicy permissions)
@@ -180,10 +180,10 @@ public class PolicyEngine : IPolicyEngine
     private PolicyDecision Deny(string errorCode, string errorReason)
     {
         return new PolicyDecision(
-            IsAllowed: false,
-            RequireConfirmation: false,
-            OwnershipRequired: false,
-            ErrorCode: errorCode,
-            ErrorReason: errorReason);
+            Allowed: false,
+            RequiresConfirmation: false,
+            RequiresOwnership: false,
+            FailureCode: errorCode,
+            FailureReason: errorReason);
     }
 }

@@ -57,7 +57,7 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
             return new PolicyDecision(true);
         }
 
-        if (policy.Status != PolicyStatus.Synced)
+        if (policy.Status != PolicyStatus.Published)
         {
             return new PolicyDecision(true);
         }
@@ -105,14 +105,14 @@ public sealed class PolicyEvaluator : IPolicyEvaluator
     }
 
     /// <summary>
-    /// Any IngressSource other than Ui or Opcua maps to Scada.
+    /// LocalUi has no mode of its own and maps to Rest, the API the local UI calls.
     /// </summary>
     private static IngressMode MapIngress(IngressSource src) =>
         src switch
         {
-            IngressSource.Ui => IngressMode.Ui,
-            IngressSource.Opcua => IngressMode.Opcua,
-            _ => IngressMode.Scada
+            IngressSource.SignalR => IngressMode.SignalR,
+            IngressSource.RemotePortal => IngressMode.RemotePortal,
+            _ => IngressMode.Rest
         };
 
     /// <summary>

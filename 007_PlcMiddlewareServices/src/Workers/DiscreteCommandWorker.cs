@@ -107,7 +107,7 @@ public sealed class DiscreteCommandWorker : BackgroundService
                 commandEntity.CorrelationId, commandEntity.PlcId, commandEntity.TagName);
 
             // Actualizar estado a Processing
-            commandEntity.Status = CommandStatus.Processing.ToString();
+            commandEntity.Status = CommandStatus.Executing.ToString();
             // Saved before execution so the state is persisted while the write is in progress.
             await statusRepository.AddOrUpdateAsync(commandEntity, ct);
 

@@ -19,11 +19,11 @@ public class ConfigurationValidator : IConfigurationValidator
     /// </summary>
     private static readonly HashSet<PlcType> ImplementedDrivers =
     [
-        PlcType.Siemens,
-        PlcType.Modbus,
+        PlcType.SiemensS7,
+        PlcType.ModbusTcp,
         PlcType.AllenBradley,
-        PlcType.Beckhoff,
-        PlcType.Bacnet
+        PlcType.BeckhoffAds,
+        PlcType.BacnetIp
     ];
     private readonly ILogger<ConfigurationValidator> _logger;
 
@@ -94,11 +94,11 @@ public class ConfigurationValidator : IConfigurationValidator
         }
 
         // Unknown and unimplemented types get no driver-specific checks.
-        if (plc.Type is PlcType.Modbus)
+        if (plc.Type is PlcType.ModbusTcp)
         {
             ValidateModbusConnection(plc, errors);
         }
-        else if (plc.Type is PlcType.Siemens)
+        else if (plc.Type is PlcType.SiemensS7)
         {
             ValidateSiemensConnection(plc, errors);
         }
@@ -106,11 +106,11 @@ public class ConfigurationValidator : IConfigurationValidator
         {
             ValidateAllenBradleyConnection(plc, errors);
         }
-        else if (plc.Type is PlcType.Beckhoff)
+        else if (plc.Type is PlcType.BeckhoffAds)
         {
             ValidateBeckhoffConnection(plc, errors);
         }
-        else if (plc.Type is PlcType.Bacnet)
+        else if (plc.Type is PlcType.BacnetIp)
         {
             ValidateBacnetConnection(plc, errors);
         }
@@ -156,11 +156,11 @@ public class ConfigurationValidator : IConfigurationValidator
             // address.
             errors.Add($"PLC {plcId}, Tag {tag.Name}: Direccion requerida");
         }
-        else if (plc.Type == PlcType.Modbus)
+        else if (plc.Type == PlcType.ModbusTcp)
         {
             ValidateModbusTagAddress(plcId, tag, errors);
         }
-        else if (plc.Type == PlcType.Siemens)
+        else if (plc.Type == PlcType.SiemensS7)
         {
             ValidateSiemensTagAddress(plcId, tag, errors);
         }
@@ -168,11 +168,11 @@ public class ConfigurationValidator : IConfigurationValidator
         {
             ValidateAllenBradleyTagAddress(plcId, tag, errors);
         }
-        else if (plc.Type == PlcType.Beckhoff)
+        else if (plc.Type == PlcType.BeckhoffAds)
         {
             ValidateBeckhoffTagAddress(plcId, tag, errors);
         }
-        else if (plc.Type == PlcType.Bacnet)
+        else if (plc.Type == PlcType.BacnetIp)
         {
             ValidateBacnetTagAddress(plcId, tag, errors);
         }

@@ -1,4 +1,3 @@
-using PlcMiddleware.Core.Services;
 
 namespace PlcMiddleware.Core.Models.Governance;
 

@@ -41,9 +41,9 @@ public sealed record BacnetDiscoveredDevice(
     ushort VendorId,
     uint MaxApdu,
     string? Segmentation,
-    string? ObjectName,
-    string? VendorName,
-    string? ModelName,
-    string? FirmwareRevision,
-    string? Location,
-    string? Description);
+    string? ObjectName = null,
+    string? VendorName = null,
+    string? ModelName = null,
+    string? FirmwareRevision = null,
+    string? Location = null,
+    string? Description = null);
