@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Data.Sqlite;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
+using PlcMiddleware.Api.Authentication;
 using PlcMiddleware.Host;
 using PlcMiddleware.Simulator;
 
@@ -75,7 +76,7 @@ public sealed class MiddlewareFactory : WebApplicationFactory<Program>
     /// </summary>
     public HubConnection CreateHubConnection(string path, string? token, string? credential = null)
     {
-        var url = new Uri(Server.BaseAddress, credential is null ? path : $"{path}?vellefen_client_key={Uri.EscapeDataString(credential)}");
+        var url = new Uri(Server.BaseAddress, credential is null ? path : $"{path}?{IntegrationClientAuthenticationDefaults.QueryName}={Uri.EscapeDataString(credential)}");
         return new HubConnectionBuilder()
             .WithUrl(url, o =>
             {
