@@ -15,7 +15,7 @@ namespace PlcMiddleware.Services.Commands;
 
 /// <summary>
 /// Validates, gates and queues discrete write commands. Queues and pending confirmations are held
-/// in memory per instance, so both are lost on restart while persisted statuses remain.
+/// in memory, shared by every instance, so both are lost on restart while persisted statuses remain.
 /// </summary>
 public class CommandPipeline : ICommandPipeline
 {
@@ -33,12 +33,12 @@ public class CommandPipeline : ICommandPipeline
     /// One unbounded queue per PLC id, created on first use; every command for a PLC lands in the
     /// same queue in the order it was accepted.
     /// </summary>
-    private readonly ConcurrentDictionary<string, BlockingCollection<WriteCommand>> _commandQueues;
+    private static readonly ConcurrentDictionary<string, BlockingCollection<WriteCommand>> _commandQueues = new();
     /// <summary>
     /// Keyed by correlation id. TryAdd keeps the first token, so a second pending command with the
     /// same correlation id gets a token that can never be confirmed.
     /// </summary>
-    private readonly ConcurrentDictionary<string, ConfirmationToken> _pendingConfirmations;
+    private static readonly ConcurrentDictionary<string, ConfirmationToken> _pendingConfirmations = new();
 
     public CommandPipeline(
         ILogger<CommandPipeline> logger,
@@ -62,8 +62,6 @@ public class CommandPipeline : ICommandPipeline
         _ownershipService = ownershipService;
         _statusRepository = statusRepository;
         _auditService = auditService;
-        _commandQueues = new ConcurrentDictionary<string, BlockingCollection<WriteCommand>>();
-        _pendingConfirmations = new ConcurrentDictionary<string, ConfirmationToken>();
     }
 
     /// <summary>
