@@ -50,6 +50,7 @@ public partial class Program
         services.AddSingleton<IRemoteGatewayTelemetryQueue>(sp => sp.GetRequiredService<RemoteGatewayTelemetryQueue>());
         services.AddHostedService(sp => sp.GetRequiredService<RemoteGatewayTelemetryQueue>());
         services.AddSingleton<IIntegrationClientWriteRateLimiter, IntegrationClientWriteRateLimiter>();
+        services.AddSingleton<IContinuousSetpointWriter, ContinuousSetpointWriter>();
         // The cached configuration's repositories share a DbContext of their own; the manager's
         // lock serialises its use.
         services.AddSingleton<IPlcConfigurationManager>(sp =>

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Claims;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PlcMiddleware.Configuration.Services;
 using PlcMiddleware.Core.Enums;
@@ -8,6 +9,7 @@ using PlcMiddleware.Core.Interfaces.Governance;
 using PlcMiddleware.Core.Interfaces.Services;
 using PlcMiddleware.Core.Models.Commands;
 using PlcMiddleware.Core.Models.Configuration;
+using PlcMiddleware.Data;
 using PlcMiddleware.Data.Entities;
 using PlcMiddleware.Data.Repositories;
 
@@ -29,6 +31,7 @@ public class CommandPipeline : ICommandPipeline
     private readonly IOwnershipService _ownershipService;
     private readonly ICommandStatusRepository _statusRepository;
     private readonly IAuditService _auditService;
+    private readonly MiddlewareDbContext _db;
     /// <summary>
     /// One unbounded queue per PLC id, created on first use; every command for a PLC lands in the
     /// same queue in the order it was accepted.
@@ -50,7 +53,8 @@ public class CommandPipeline : ICommandPipeline
         IDiscreteCommandExecutor commandExecutor,
         IOwnershipService ownershipService,
         ICommandStatusRepository statusRepository,
-        IAuditService auditService)
+        IAuditService auditService,
+        MiddlewareDbContext db)
     {
         _logger = logger;
         _configManager = configManager;
@@ -62,6 +66,7 @@ public class CommandPipeline : ICommandPipeline
         _ownershipService = ownershipService;
         _statusRepository = statusRepository;
         _auditService = auditService;
+        _db = db;
     }
 
     /// <summary>
@@ -310,12 +315,32 @@ public class CommandPipeline : ICommandPipeline
             statusEntity.RoundTripMs);
     }
 
+    /// <summary>
+    /// Keeps only the latest value per PLC and tag; ContinuousSetpointWriter sends it to the PLC
+    /// until it expires after the tag's TtlMs.
+    /// </summary>
     public async Task SetSetpointAsync(
         SetpointUpdate update,
         ClaimsPrincipal user,
         CancellationToken ct)
     {
-        await Task.CompletedTask;
+        var tag = await _configManager.GetTagConfigurationAsync(update.PlcId, update.TagName, ct);
+        if (tag?.ControlProfile != ControlProfile.ContinuousSetpoint)
+        {
+            throw new InvalidOperationException($"Tag {update.TagName} no está configurado como ContinuousSetpoint");
+        }
+
+        await _db.SetpointBuffer.Where(s => s.PlcId == update.PlcId && s.TagName == update.TagName).ExecuteDeleteAsync(ct);
+        _db.SetpointBuffer.Add(new SetpointBufferEntity
+        {
+            PlcId = update.PlcId,
+            TagName = update.TagName,
+            ValueJson = System.Text.Json.JsonSerializer.Serialize(update.Value),
+            LeaseId = update.LeaseId,
+            UpdatedAtUtc = update.UpdatedAtUtc,
+            ExpiresAtUtc = update.UpdatedAtUtc.AddMilliseconds(tag.WritePolicy.TtlMs.GetValueOrDefault())
+        });
+        await _db.SaveChangesAsync(ct);
     }
 
     public async Task<bool> CancelCommandAsync(string correlationId, string cancelledBy, CancellationToken ct)

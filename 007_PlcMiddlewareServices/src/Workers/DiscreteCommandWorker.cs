@@ -11,7 +11,8 @@ using System.Text.Json;
 namespace PlcMiddleware.Services.Workers;
 
 /// <summary>
-/// Background worker that processes discrete commands from command_status table
+/// Background worker that processes discrete commands from command_status table and, on the same
+/// pass, writes the buffered continuous setpoints
 /// </summary>
 public sealed class DiscreteCommandWorker : BackgroundService
 {
@@ -71,6 +72,8 @@ public sealed class DiscreteCommandWorker : BackgroundService
                         }
                     }
                 }
+
+                await scope.ServiceProvider.GetRequiredService<IContinuousSetpointWriter>().WriteSetpointsAsync(stoppingToken);
 
                 // Esperar antes de siguiente polling
                 await Task.Delay(_pollingIntervalMs, stoppingToken);
