@@ -90,14 +90,15 @@ namespace PlcMiddleware.Services.Commands
                 
                 // 3. Esperar a que el PLC responda con ACK y mismo número de secuencia
                 using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                // The timeout covers only the polling. The writes before it and the request-bit
-                // reset after it use the caller's token alone.
+                // The timeout covers only the polling. The writes before it, the reads inside it and
+                // the request-bit reset after it use the caller's token alone, so the timeout never
+                // cuts a request off with its reply still unread on the connection.
                 timeoutCts.CancelAfter(handshake.AckTimeoutMs);
                 
                 // Returns false on timeout instead of throwing. The request bit is therefore still
                 // cleared on that path.
                 var ackReceived = await WaitForAckBit(driver, plc.Id, handshake.AckSequenceAddress, 
-                    handshake.AckBitAddress, sequenceNumber, timeoutCts.Token);
+                    handshake.AckBitAddress, sequenceNumber, timeoutCts.Token, ct);
                 
                 // 4. Quitar request bit
                 await SetRequestBit(driver, plc.Id, handshake.RequestBitAddress, false, ct);
@@ -162,7 +163,7 @@ namespace PlcMiddleware.Services.Commands
         /// failures are logged and retried, not surfaced.
         /// </summary>
         private async Task<bool> WaitForAckBit(IPlcDriver driver, string plcId, string ackSequenceAddress, 
-            string ackBitAddress, uint expectedSequence, CancellationToken ct)
+            string ackBitAddress, uint expectedSequence, CancellationToken ct, CancellationToken readCt)
         {
             while (!ct.IsCancellationRequested)
             {
@@ -175,7 +176,7 @@ namespace PlcMiddleware.Services.Commands
                         new(TagName: "HandshakeAckSequence", Address: ackSequenceAddress, DataType: DataType.UInt32)
                     };
                     
-                    var results = await driver.ReadAsync(plcId, readRequests, ct);
+                    var results = await driver.ReadAsync(plcId, readRequests, readCt);
                     
                     // Values are used by position: index 0 is the ack bit and index 1 is the
                     // sequence, matching the request order.

@@ -172,8 +172,8 @@ public class CommandPipeline : ICommandPipeline
                 var confirmationToken = CreateConfirmationToken(cmd, requiresOwnership);
                 _pendingConfirmations.TryAdd(cmd.CorrelationId, confirmationToken);
 
-                // The token is returned only inside the FailureReason text of the pending result,
-                // and that text is also saved to the status store.
+                // The token is returned only as the FailureReason of the pending result, and it is
+                // also saved to the status store.
                 var pendingResult = CreatePendingConfirmationResult(cmd, confirmationToken.Token);
                 await SaveCommandStatus(cmd, pendingResult, ct);
 
@@ -324,7 +324,7 @@ public class CommandPipeline : ICommandPipeline
 
         // Only commands still waiting for confirmation can be cancelled; commands already queued
         // return false.
-        if (_pendingConfirmations.TryRemove(correlationId, out _))
+        if (_pendingConfirmations.TryRemove(correlationId, out var token))
         {
             var cancelledResult = new WriteResult(
                 correlationId,
@@ -335,14 +335,8 @@ public class CommandPipeline : ICommandPipeline
                 $"Cancelado por {cancelledBy}",
                 0);
 
-            // A placeholder command is built just to carry the correlation id and the user who
-            // cancelled. Its other fields are empty, so AddOrUpdate overwrites the stored PLC, tag
-            // and value with empty values.
-            var statusEntity = CreateCommandStatusEntity(
-                new WriteCommand(correlationId, DateTime.UtcNow, "", "", "", IngressMode.Rest, cancelledBy, "", null),
-                cancelledResult);
-
-            await _statusRepository.AddOrUpdateAsync(statusEntity, ct);
+            await SaveCommandStatus(token.OriginalCommand, cancelledResult, ct);
+            await _auditService.LogCommandAsync(token.OriginalCommand, cancelledResult, ct);
             return true;
         }
 
@@ -383,7 +377,7 @@ public class CommandPipeline : ICommandPipeline
             DateTime.UtcNow,
             null,
             null,
-            $"Token de confirmación: {token}",
+            token,
             null);
     }
 

@@ -10,7 +10,7 @@ namespace PlcMiddleware.Services.Commands;
 
 /// <summary>
 /// Runs one write command end to end and always returns a WriteResult instead of throwing; every
-/// outcome except the lookup and connection failures before the write is sent to the audit log.
+/// outcome is sent to the audit log.
 /// </summary>
 public class DiscreteCommandExecutor : IDiscreteCommandExecutor
 {
@@ -46,19 +46,17 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
         {
             // 1. Obtener configuración de PLC y tag
             var plc = await _configManager.GetPlcConfigurationAsync(cmd.PlcId, ct);
-            // Missing PLC, missing tag and a failed connect return without an audit entry, unlike
-            // the failures after the write.
             if (plc is null)
             {
-                return CreateErrorResult(cmd, CommandStatus.Failed, "PLC_NOT_FOUND",
-                    "PLC no encontrado", startTime);
+                return await AuditAsync(cmd, CreateErrorResult(cmd, CommandStatus.Failed, "PLC_NOT_FOUND",
+                    "PLC no encontrado", startTime), ct);
             }
 
             var tag = await _configManager.GetTagConfigurationAsync(cmd.PlcId, cmd.TagName, ct);
             if (tag is null)
             {
-                return CreateErrorResult(cmd, CommandStatus.Failed, "TAG_NOT_FOUND",
-                    "Tag no encontrado", startTime);
+                return await AuditAsync(cmd, CreateErrorResult(cmd, CommandStatus.Failed, "TAG_NOT_FOUND",
+                    "Tag no encontrado", startTime), ct);
             }
 
             // 2. Obtener driver del PLC
@@ -81,8 +79,8 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "No se pudo conectar al PLC {PlcId}", plc.Id);
-                    return CreateErrorResult(cmd, CommandStatus.Failed, "PLC_NOT_CONNECTED",
-                        "PLC no está conectado", startTime);
+                    return await AuditAsync(cmd, CreateErrorResult(cmd, CommandStatus.Failed, "PLC_NOT_CONNECTED",
+                        "PLC no está conectado", startTime), ct);
                 }
             }
 
@@ -185,6 +183,12 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
             await _auditService.LogCommandAsync(cmd, errorResult, ct);
             return errorResult;
         }
+    }
+
+    private async Task<WriteResult> AuditAsync(WriteCommand cmd, WriteResult result, CancellationToken ct)
+    {
+        await _auditService.LogCommandAsync(cmd, result, ct);
+        return result;
     }
 
     /// <summary>

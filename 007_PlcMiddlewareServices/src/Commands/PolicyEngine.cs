@@ -108,6 +108,7 @@ public class PolicyEngine : IPolicyEngine
         TagConfiguration tag)
     {
         var rules = tag.Validation;
+        value = NormalizeJsonValue(value);
 
         // Validar rango numérico si aplica
         if (rules.MinValue.HasValue || rules.MaxValue.HasValue)
@@ -131,8 +132,7 @@ public class PolicyEngine : IPolicyEngine
         // Validar valores permitidos (whitelist)
         if (rules.AllowedValues is not null && rules.AllowedValues.Any())
         {
-            // The whitelist compares the ToString form, so a boxed double 1.0 becomes "1" and a
-            // JsonElement yields its own text form.
+            // The whitelist compares the ToString form, so a boxed double 1.0 becomes "1".
             var stringValue = value?.ToString();
             if (stringValue is null || !rules.AllowedValues.Contains(stringValue))
             {
@@ -144,8 +144,8 @@ public class PolicyEngine : IPolicyEngine
         // Validar regex si aplica
         if (!string.IsNullOrEmpty(rules.RegexPattern))
         {
-            // The regex applies only to values that are actual strings; other types, such as a
-            // JsonElement, skip this check entirely.
+            // The regex applies only to values that are actual strings; other types skip this
+            // check entirely.
             var stringValue = value as string;
             if (stringValue is not null)
             {
@@ -158,6 +158,29 @@ public class PolicyEngine : IPolicyEngine
         }
 
         return (true, null, null);
+    }
+
+    /// <summary>
+    /// Unwraps a JsonElement into a CLR value so the checks below can handle it. A number is tried
+    /// as Int64 first, so 12 stays integral and 1.5 becomes double.
+    /// </summary>
+    private static object? NormalizeJsonValue(object? value)
+    {
+        if (value is not System.Text.Json.JsonElement je)
+        {
+            return value;
+        }
+
+        return je.ValueKind switch
+        {
+            System.Text.Json.JsonValueKind.True => true,
+            System.Text.Json.JsonValueKind.False => false,
+            System.Text.Json.JsonValueKind.Number => je.TryGetInt64(out var l) ? l : je.GetDouble(),
+            System.Text.Json.JsonValueKind.String => je.GetString(),
+            System.Text.Json.JsonValueKind.Null => null,
+            System.Text.Json.JsonValueKind.Undefined => null,
+            _ => je.GetRawText()
+        };
     }
 
     private bool TryConvertToDouble(object? value, out double result)
