@@ -72,10 +72,9 @@ public class CommandTests
     public async Task Read_only_tag_and_value_out_of_range_are_rejected_with_their_codes()
     {
         using var factory = new MiddlewareFactory();
-        factory.Settings["Middleware:Plcs:0:Tags:2:AccessMode"] = "ReadOnly";
         var client = factory.CreateClient("op", "Operator");
 
-        var readOnly = await client.PostAsJsonAsync("/api/commands", new { plcId = "modbus-1", tagName = "PumpRun", value = true });
+        var readOnly = await client.PostAsJsonAsync("/api/commands", new { plcId = "modbus-1", tagName = "Temperature", value = 5 });
         var outOfRange = await client.PostAsJsonAsync("/api/commands", new { plcId = "modbus-1", tagName = "SpeedCommand", value = 1501 });
 
         Assert.Equal(HttpStatusCode.Forbidden, readOnly.StatusCode);
