@@ -171,7 +171,7 @@ public class AuditController : ControllerBase
         try
         {
             // Buscar por CorrelationId en el repositorio
-            var entry = (await _auditRepository.QueryAsync(null, null, null, null, null, null, 0, 1, ct)).FirstOrDefault(l => l.CorrelationId == correlationId);
+            var entry = (await _auditRepository.QueryAsync(null, null, null, null, null, null, 0, int.MaxValue, ct)).FirstOrDefault(l => l.CorrelationId == correlationId);
             
             // An unmatched correlation id becomes a 404 with ProblemDetails rather than an empty
             // 200.

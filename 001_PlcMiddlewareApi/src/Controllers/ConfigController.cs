@@ -72,6 +72,11 @@ public sealed class ConfigController : ControllerBase
             await _configManager.SaveConfigurationAsync(config, username, ct);
             return Ok(new { success = true });
         }
+        catch (ArgumentException ex)
+        {
+            // The validator refused the configuration; its errors are in the message.
+            return BadRequest(new { message = ex.Message });
+        }
         catch (Exception ex)
         {
             Console.WriteLine($"❌ Error: {ex.Message}");
@@ -86,7 +91,7 @@ public sealed class ConfigController : ControllerBase
             }
             Console.WriteLine($"❌ Inner Exceptions: {string.Join(" | ", innerMessages)}");
             Console.WriteLine($"❌ StackTrace: {ex.StackTrace}");
-            // Any failure from the save becomes a 500 whose body carries the message, inner
+            // Any other failure from the save becomes a 500 whose body carries the message, inner
             // messages and stack trace.
             return StatusCode(500, new { message = ex.Message, innerMessages, stackTrace = ex.StackTrace });
         }

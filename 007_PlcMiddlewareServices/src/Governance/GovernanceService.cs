@@ -130,7 +130,7 @@ public sealed class GovernanceService : IGovernanceService
         };
     }
 
-    public async Task<PlcPolicyDto> PublishPlcPolicyAsync(string plcId, string publishedBy, CancellationToken ct = default)
+    public async Task<PlcPolicyDto?> PublishPlcPolicyAsync(string plcId, string publishedBy, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(plcId))
         {
@@ -140,7 +140,7 @@ public sealed class GovernanceService : IGovernanceService
         var row = await _db.PlcPolicyOverrides.FirstOrDefaultAsync(x => x.PlcId == plcId, ct);
         if (row is null)
         {
-            throw new KeyNotFoundException($"Policy for PLC '{plcId}' not found");
+            return null;
         }
 
         // Publish reads the stored draft, not a caller copy, so what was last saved is what gets

@@ -26,10 +26,9 @@ public sealed class CleanupWorker : BackgroundService
     {
         _logger = logger;
         _scopeFactory = scopeFactory;
-        // The first key wins, then the nested fallback key, then 30; a configured 0 yields a
+        // MiddlewareConfig.Middleware.Logging.RetainDays, else 30; a configured 0 yields a
         // cutoff of now and removes everything older than the run.
-        _retainDays = configuration.GetValue<int?>("Middleware:Logging:RetainDays")
-            ?? configuration.GetValue<int?>("Middleware:Middleware:Logging:RetainDays")
+        _retainDays = configuration.GetValue<int?>("Middleware:Middleware:Logging:RetainDays")
             ?? 30;
     }
 

@@ -16,7 +16,7 @@ public interface IGovernanceService
     /// <summary>
     /// Publishing records who published, so drafts stay apart from published policies.
     /// </summary>
-    Task<PlcPolicyDto> PublishPlcPolicyAsync(string plcId, string publishedBy, CancellationToken ct = default);
+    Task<PlcPolicyDto?> PublishPlcPolicyAsync(string plcId, string publishedBy, CancellationToken ct = default);
     Task DeletePlcPolicyAsync(string plcId, CancellationToken ct = default);
 
     Task<IReadOnlyList<PolicyTemplateDto>> ListTemplatesAsync(CancellationToken ct = default);
