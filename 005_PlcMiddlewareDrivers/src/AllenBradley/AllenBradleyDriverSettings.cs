@@ -1,4 +1,5 @@
 using System.Text.Json;
+using PlcMiddleware.Drivers.Common;
 
 namespace PlcMiddleware.Drivers.AllenBradley;
 
@@ -25,12 +26,11 @@ public sealed class AllenBradleyDriverSettings
         if (driverSettings is AllenBradleyDriverSettings typed)
             return typed;
 
-        // Any other object is serialized and read back, so only properties whose names match these
-        // settings carry over.
+        // Any other object is bound by name, so only properties whose names match these settings
+        // carry over.
         try
         {
-            var json = JsonSerializer.Serialize(driverSettings);
-            return JsonSerializer.Deserialize<AllenBradleyDriverSettings>(json) ?? new AllenBradleyDriverSettings();
+            return DriverSettingsBinder.Bind<AllenBradleyDriverSettings>(driverSettings);
         }
         catch
         {

@@ -6,6 +6,7 @@ using PlcMiddleware.Core.Enums;
 using PlcMiddleware.Core.Interfaces.Drivers;
 using PlcMiddleware.Core.Models.Configuration;
 using PlcMiddleware.Core.Models.Telemetry;
+using PlcMiddleware.Drivers.Common;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using CoreDataType = PlcMiddleware.Core.Enums.DataType;
@@ -245,30 +246,31 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
         TagWriteRequest request,
         CancellationToken ct)
     {
+        var value = JsonValueNormalizer.Normalize(request.Value);
         switch (request.DataType)
         {
             case CoreDataType.Bool:
-                await WriteTagAsync<TagBool, bool>(state, request.Address, Convert.ToBoolean(request.Value), ct);
+                await WriteTagAsync<TagBool, bool>(state, request.Address, Convert.ToBoolean(value), ct);
                 break;
             case CoreDataType.Int16:
-                await WriteTagAsync<TagInt, short>(state, request.Address, Convert.ToInt16(request.Value), ct);
+                await WriteTagAsync<TagInt, short>(state, request.Address, Convert.ToInt16(value), ct);
                 break;
             case CoreDataType.UInt16:
                 // Converts to the unsigned range first, so a value outside it throws, then
                 // reinterprets the bits, e.g. 65535 is sent as -1.
-                await WriteTagAsync<TagInt, short>(state, request.Address, unchecked((short)Convert.ToUInt16(request.Value)), ct);
+                await WriteTagAsync<TagInt, short>(state, request.Address, unchecked((short)Convert.ToUInt16(value)), ct);
                 break;
             case CoreDataType.Int32:
-                await WriteTagAsync<TagDint, int>(state, request.Address, Convert.ToInt32(request.Value), ct);
+                await WriteTagAsync<TagDint, int>(state, request.Address, Convert.ToInt32(value), ct);
                 break;
             case CoreDataType.UInt32:
-                await WriteTagAsync<TagDint, int>(state, request.Address, unchecked((int)Convert.ToUInt32(request.Value)), ct);
+                await WriteTagAsync<TagDint, int>(state, request.Address, unchecked((int)Convert.ToUInt32(value)), ct);
                 break;
             case CoreDataType.Real:
-                await WriteTagAsync<TagReal, float>(state, request.Address, Convert.ToSingle(request.Value), ct);
+                await WriteTagAsync<TagReal, float>(state, request.Address, Convert.ToSingle(value), ct);
                 break;
             case CoreDataType.Double:
-                await WriteTagAsync<TagLreal, double>(state, request.Address, Convert.ToDouble(request.Value), ct);
+                await WriteTagAsync<TagLreal, double>(state, request.Address, Convert.ToDouble(value), ct);
                 break;
             case CoreDataType.String:
                 throw new NotSupportedException("Allen-Bradley String no esta soportado todavia");

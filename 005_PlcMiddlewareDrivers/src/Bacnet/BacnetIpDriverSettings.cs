@@ -1,4 +1,5 @@
 using System.Text.Json;
+using PlcMiddleware.Drivers.Common;
 
 namespace PlcMiddleware.Drivers.Bacnet;
 
@@ -24,8 +25,7 @@ public sealed class BacnetIpDriverSettings
 
         try
         {
-            var json = JsonSerializer.Serialize(driverSettings);
-            return JsonSerializer.Deserialize<BacnetIpDriverSettings>(json) ?? new BacnetIpDriverSettings();
+            return DriverSettingsBinder.Bind<BacnetIpDriverSettings>(driverSettings);
         }
         catch
         {

@@ -2,6 +2,7 @@ using PlcMiddleware.Core.Enums;
 using PlcMiddleware.Core.Interfaces.Drivers;
 using PlcMiddleware.Core.Models.Configuration;
 using PlcMiddleware.Core.Models.Telemetry;
+using PlcMiddleware.Drivers.Common;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using TwinCAT;
@@ -243,15 +244,16 @@ public sealed class BeckhoffAdsDriver : IPlcDriver
         {
             // Convert throws on out-of-range values (for example 70000 as Int16), which becomes a
             // WRITE_FAILED result.
+            var normalized = JsonValueNormalizer.Normalize(request.Value);
             object value = request.DataType switch
             {
-                DataType.Bool => Convert.ToBoolean(request.Value),
-                DataType.Int16 => Convert.ToInt16(request.Value),
-                DataType.UInt16 => Convert.ToUInt16(request.Value),
-                DataType.Int32 => Convert.ToInt32(request.Value),
-                DataType.UInt32 => Convert.ToUInt32(request.Value),
-                DataType.Real => Convert.ToSingle(request.Value),
-                DataType.Double => Convert.ToDouble(request.Value),
+                DataType.Bool => Convert.ToBoolean(normalized),
+                DataType.Int16 => Convert.ToInt16(normalized),
+                DataType.UInt16 => Convert.ToUInt16(normalized),
+                DataType.Int32 => Convert.ToInt32(normalized),
+                DataType.UInt32 => Convert.ToUInt32(normalized),
+                DataType.Real => Convert.ToSingle(normalized),
+                DataType.Double => Convert.ToDouble(normalized),
                 DataType.String => throw new NotSupportedException("Beckhoff ADS String no esta soportado todavia"),
                 _ => throw new NotSupportedException($"DataType no soportado: {request.DataType}")
             };

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using PlcMiddleware.Drivers.Common;
 
 namespace PlcMiddleware.Drivers.Beckhoff;
 
@@ -26,12 +27,11 @@ public sealed class BeckhoffAdsDriverSettings
             return typed;
         }
 
-        // Other objects are round-tripped through JSON so anonymous or foreign types with matching
+        // Other objects are bound by name so dictionaries, anonymous or foreign types with matching
         // property names map over.
         try
         {
-            var json = JsonSerializer.Serialize(driverSettings);
-            return JsonSerializer.Deserialize<BeckhoffAdsDriverSettings>(json) ?? new BeckhoffAdsDriverSettings();
+            return DriverSettingsBinder.Bind<BeckhoffAdsDriverSettings>(driverSettings);
         }
         catch
         {

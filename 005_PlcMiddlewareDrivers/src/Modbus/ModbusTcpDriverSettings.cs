@@ -1,4 +1,5 @@
 using System.Text.Json;
+using PlcMiddleware.Drivers.Common;
 
 namespace PlcMiddleware.Drivers.Modbus;
 
@@ -37,8 +38,7 @@ public sealed class ModbusTcpDriverSettings
 
         try
         {
-            var json = JsonSerializer.Serialize(driverSettings);
-            return JsonSerializer.Deserialize<ModbusTcpDriverSettings>(json) ?? new ModbusTcpDriverSettings();
+            return DriverSettingsBinder.Bind<ModbusTcpDriverSettings>(driverSettings);
         }
         catch
         {

@@ -4,6 +4,7 @@ using PlcMiddleware.Core.Exceptions;
 using PlcMiddleware.Core.Interfaces.Drivers;
 using PlcMiddleware.Core.Models.Configuration;
 using PlcMiddleware.Core.Models.Telemetry;
+using PlcMiddleware.Drivers.Common;
 using S7.Net;
 using System.Collections.Concurrent;
 using DS = System.Text.Json.JsonSerializer;
@@ -257,15 +258,16 @@ public class SiemensS7Driver : IPlcDriver
     private async Task WriteTagAsync(Plc plc, TagWriteRequest tag, CancellationToken ct)
     {
         var (area, dbNumber, offset, bitOffset, _) = S7AddressParser.Parse(tag.Address, tag.DataType);
+        var value = JsonValueNormalizer.Normalize(tag.Value);
 
         // Convertir el valor al tipo de dato correcto
         if (tag.DataType == PlcMiddleware.Core.Enums.DataType.Bool)
         {
-            await WriteBitAsync(plc, area, dbNumber, offset, bitOffset, Convert.ToBoolean(tag.Value), ct);
+            await WriteBitAsync(plc, area, dbNumber, offset, bitOffset, Convert.ToBoolean(value), ct);
         }
         else
         {
-            var data = SiemensDataTypeMapper.ConvertToPlc(tag.Value, tag.DataType);
+            var data = SiemensDataTypeMapper.ConvertToPlc(value!, tag.DataType);
             
             if (area == "DB")
             {
@@ -319,10 +321,9 @@ public class SiemensS7Driver : IPlcDriver
         // Intentar deserializar de nuevo por si es un Dictionary
         try
         {
-            // Any other shape, such as a dictionary, is round-tripped through JSON. If that fails,
-            // defaults are used: rack 0, slot 1, S7-1500.
-            var json = DS.Serialize(driverSettings);
-            return DS.Deserialize<SiemensDriverSettings>(json) ?? new SiemensDriverSettings();
+            // Any other shape, such as a dictionary, is bound by name from each value's text. If that
+            // fails, defaults are used: rack 0, slot 1, S7-1500.
+            return DriverSettingsBinder.Bind<SiemensDriverSettings>(driverSettings);
         }
         catch
         {
