@@ -4,6 +4,7 @@ using PlcMiddleware.Core.Interfaces.Services;
 using PlcMiddleware.Core.Models.Commands;
 using PlcMiddleware.Core.Models.Configuration;
 using PlcMiddleware.Core.Models.Policy;
+using PlcMiddleware.Drivers.Common;
 using System.Security.Claims; 
 
 namespace PlcMiddleware.Services.Commands;
@@ -108,7 +109,7 @@ public class PolicyEngine : IPolicyEngine
         TagConfiguration tag)
     {
         var rules = tag.Validation;
-        value = NormalizeJsonValue(value);
+        value = JsonValueNormalizer.Normalize(value);
 
         // Validar rango numérico si aplica
         if (rules.MinValue.HasValue || rules.MaxValue.HasValue)
@@ -158,29 +159,6 @@ public class PolicyEngine : IPolicyEngine
         }
 
         return (true, null, null);
-    }
-
-    /// <summary>
-    /// Unwraps a JsonElement into a CLR value so the checks below can handle it. A number is tried
-    /// as Int64 first, so 12 stays integral and 1.5 becomes double.
-    /// </summary>
-    private static object? NormalizeJsonValue(object? value)
-    {
-        if (value is not System.Text.Json.JsonElement je)
-        {
-            return value;
-        }
-
-        return je.ValueKind switch
-        {
-            System.Text.Json.JsonValueKind.True => true,
-            System.Text.Json.JsonValueKind.False => false,
-            System.Text.Json.JsonValueKind.Number => je.TryGetInt64(out var l) ? l : je.GetDouble(),
-            System.Text.Json.JsonValueKind.String => je.GetString(),
-            System.Text.Json.JsonValueKind.Null => null,
-            System.Text.Json.JsonValueKind.Undefined => null,
-            _ => je.GetRawText()
-        };
     }
 
     private bool TryConvertToDouble(object? value, out double result)
