@@ -80,7 +80,7 @@ public sealed class RemoteGatewayTelemetryQueue : BackgroundService, IRemoteGate
                 response.EnsureSuccessStatusCode();
                 return;
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 if (attempt >= settings.Retry.MaxRetries)
                 {
