@@ -143,7 +143,7 @@ public class DiscreteCommandExecutor : IDiscreteCommandExecutor
             // 6. Crear resultado exitoso
             var roundTripMs = (long)(DateTime.UtcNow - startTime).TotalMilliseconds;
 
-            // Status Confirmed is only reached after both the write and the ACK succeeded.
+            // Status Applied is only reached after both the write and the ACK succeeded.
             var successResult = new WriteResult(
                 CorrelationId: cmd.CorrelationId,
                 Status: CommandStatus.Applied,
