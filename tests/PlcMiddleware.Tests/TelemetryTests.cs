@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -83,10 +84,12 @@ public class TelemetryTests : IClassFixture<MiddlewareFactory>
     }
 
     [Fact]
-    public async Task Config_hub_reports_the_counts_of_the_current_configuration()
+    public async Task Config_hub_reports_the_counts_and_announces_an_applied_configuration()
     {
         using var factory = new MiddlewareFactory();
         await using var connection = factory.CreateHubConnection("/hubs/config", MiddlewareFactory.CreateToken("viewer", "Operator"));
+        var changes = new ConcurrentQueue<string>();
+        connection.On<string, string>("ConfigurationChanged", (version, by) => changes.Enqueue($"{version} by {by}"));
         await connection.StartAsync();
 
         var status = await connection.InvokeAsync<JsonElement>("GetConfigurationStatus");
@@ -99,7 +102,14 @@ public class TelemetryTests : IClassFixture<MiddlewareFactory>
         var config = JsonNode.Parse(await admin.GetStringAsync("/api/config/current"))!;
         config["configVersion"] = "1.0.1";
         config["plcs"]![0]!["tags"]!.AsArray().RemoveAt(3);
+        var invalid = config.DeepClone();
+        invalid["configVersion"] = "refused";
+        invalid["plcs"]![0]!["tags"]![0]!["address"] = "XX:zz";
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/config/current", invalid)).StatusCode);
         (await admin.PutAsJsonAsync("/api/config/current", config)).EnsureSuccessStatusCode();
+
+        Assert.True(await MiddlewareFactory.WaitUntilAsync(() => Task.FromResult(!changes.IsEmpty)));
+        Assert.Equal("1.0.1 by admin", Assert.Single(changes));
 
         status = await connection.InvokeAsync<JsonElement>("GetConfigurationStatus");
         Assert.Equal("1.0.1", status.GetProperty("configVersion").GetString());

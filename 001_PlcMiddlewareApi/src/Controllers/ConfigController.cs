@@ -1,5 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.SignalR;
+using PlcMiddleware.Api.Hubs;
 using PlcMiddleware.Configuration.Services;
 using PlcMiddleware.Core.Interfaces.Configuration;
 using PlcMiddleware.Core.Models.Configuration;
@@ -23,15 +25,18 @@ public sealed class ConfigController : ControllerBase
     private readonly IPlcConfigurationManager _configManager;
     private readonly IConfigHistoryRepository _historyRepo;
     private readonly IConfigurationValidator _validator;
+    private readonly IHubContext<ConfigHub, IConfigHubClient> _configHub;
 
     public ConfigController(
         IPlcConfigurationManager configManager,
         IConfigHistoryRepository historyRepo,
-        IConfigurationValidator validator)
+        IConfigurationValidator validator,
+        IHubContext<ConfigHub, IConfigHubClient> configHub)
     {
         _configManager = configManager;
         _historyRepo = historyRepo;
         _validator = validator;
+        _configHub = configHub;
     }
 
     /// <summary>
@@ -70,6 +75,7 @@ public sealed class ConfigController : ControllerBase
         try
         {
             await _configManager.SaveConfigurationAsync(config, username, ct);
+            await _configHub.Clients.All.ConfigurationChanged(config.ConfigVersion, username);
             return Ok(new { success = true });
         }
         catch (ArgumentException ex)
