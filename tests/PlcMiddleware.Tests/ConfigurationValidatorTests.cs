@@ -53,4 +53,18 @@ public class ConfigurationValidatorTests
         Assert.False(badValid);
         Assert.Contains(badErrors, e => e.Contains("Speed"));
     }
+
+    [Fact]
+    public void Reports_a_missing_write_policy_on_a_writable_bacnet_tag()
+    {
+        var config = ModbusConfig("AV:1");
+        config.Plcs[0].Type = PlcType.BacnetIp;
+        config.Plcs[0].Tags[0].DataType = DataType.Real;
+        config.Plcs[0].Tags[0].WritePolicy = null!;
+
+        var (valid, errors) = _validator.Validate(config);
+
+        Assert.False(valid);
+        Assert.Contains(errors, e => e.Contains("WritePolicy requerida"));
+    }
 }

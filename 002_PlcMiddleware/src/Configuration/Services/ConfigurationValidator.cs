@@ -480,7 +480,7 @@ public class ConfigurationValidator : IConfigurationValidator
 
         // A null priority passes. This error does not return, so the data type checks below still
         // run.
-        if (tag.WritePolicy.BacnetPriority is not null and (< 1 or > 16))
+        if (tag.WritePolicy?.BacnetPriority is not null and (< 1 or > 16))
         {
             errors.Add($"PLC {plcId}, Tag {tag.Name}: BACnet priority debe estar entre 1 y 16");
         }

@@ -61,15 +61,24 @@ public class PlcConfigurationManager : IPlcConfigurationManager
         // Solo refresca cache desde archivo si aún NO existe CurrentConfig en la DB
         _configMonitor.OnChange(config =>
         {
-            // Runs outside the lock. It is skipped before the first load, so the first load still
-            // decides the source, and also once the database is the source.
-            if (!_initialized || _dbHasCurrent)
-                return;
+            // Takes the lock, so a running save finishes first. It is skipped before the first
+            // load, so the first load still decides the source, and also once the database is the
+            // source.
+            _lock.Wait();
+            try
+            {
+                if (!_initialized || _dbHasCurrent)
+                    return;
 
-            _logger.LogInformation("Configuración (archivo) recargada; aplicando porque no existe CurrentConfig en DB.");
-            _cachedConfig = config;
-            // Fire-and-forget: listener failures here are not observed.
-            _ = _changeNotifier.NotifyChangedAsync();
+                _logger.LogInformation("Configuración (archivo) recargada; aplicando porque no existe CurrentConfig en DB.");
+                _cachedConfig = config;
+                // Fire-and-forget: listener failures here are not observed.
+                _ = _changeNotifier.NotifyChangedAsync();
+            }
+            finally
+            {
+                _lock.Release();
+            }
         });
     }
 
