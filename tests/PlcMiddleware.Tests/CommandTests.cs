@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
+using PlcMiddleware.Api.Authentication;
+using PlcMiddleware.Core.Models.Governance;
 
 namespace PlcMiddleware.Tests;
 
@@ -118,6 +120,31 @@ public class CommandTests
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"/api/commands/{id}")).StatusCode);
         var audit = await client.GetFromJsonAsync<JsonElement>("/api/audit?status=Cancelled");
         Assert.Equal("SpeedCommand", Assert.Single(audit.GetProperty("items").EnumerateArray()).GetProperty("tagName").GetString());
+    }
+
+    [Fact]
+    public async Task Integration_client_without_write_right_or_plc_access_cannot_cancel_a_pending_command()
+    {
+        using var factory = new MiddlewareFactory();
+        factory.Settings[SpeedConfirmation] = "true";
+        var engineer = factory.CreateClient("eng", "Engineer");
+        var id = (await SubmitAsync(engineer, "SpeedCommand", 5)).GetProperty("correlationId").GetString()!;
+
+        foreach (var dto in new[]
+        {
+            new IntegrationClientDto { Id = "reader", Name = "reader", Enabled = true, CanRead = true },
+            new IntegrationClientDto { Id = "elsewhere", Name = "elsewhere", Enabled = true, CanWrite = true, AllowedPlcIds = ["other-plc"] }
+        })
+        {
+            (await engineer.PostAsJsonAsync("/api/governance/clients", dto)).EnsureSuccessStatusCode();
+            var issued = await engineer.PostAsync($"/api/governance/clients/{dto.Id}/rest-credential", null);
+            var client = factory.CreateClient();
+            client.DefaultRequestHeaders.Add(IntegrationClientAuthenticationDefaults.HeaderName,
+                (await issued.Content.ReadFromJsonAsync<IntegrationClientCredentialDto>())!.RestCredential);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync($"/api/commands/{id}")).StatusCode);
+        }
+
+        Assert.Equal("PendingConfirmation", (await engineer.GetFromJsonAsync<JsonElement>($"/api/commands/{id}")).GetProperty("status").GetString());
     }
 
     [Fact]

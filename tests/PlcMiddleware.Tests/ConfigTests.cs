@@ -2,8 +2,10 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PlcMiddleware.Api.Telemetry;
+using PlcMiddleware.Data;
 
 namespace PlcMiddleware.Tests;
 
@@ -55,5 +57,25 @@ public class ConfigTests : IClassFixture<MiddlewareFactory>
         var history = await admin.GetFromJsonAsync<JsonElement>("/api/config/history");
         Assert.DoesNotContain(history.EnumerateArray(), h => h.GetProperty("configVersion").GetString() == "bad");
         Assert.NotEqual("bad", (await admin.GetFromJsonAsync<JsonElement>("/api/config/current")).GetProperty("configVersion").GetString());
+    }
+
+    [Fact]
+    public async Task Failed_save_answers_500_without_the_exception_details()
+    {
+        using var factory = new MiddlewareFactory();
+        var admin = factory.CreateClient("ana", "Admin");
+        using (var scope = factory.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<MiddlewareDbContext>().Database.ExecuteSqlRawAsync(
+                "CREATE TRIGGER refuse BEFORE INSERT ON config_history BEGIN SELECT RAISE(ABORT, 'disk full'); END");
+        }
+
+        var config = await admin.GetFromJsonAsync<JsonNode>("/api/config/current");
+        var failed = await admin.PutAsJsonAsync("/api/config/current", config);
+
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        var body = await failed.Content.ReadAsStringAsync();
+        Assert.DoesNotContain("disk full", body);
+        Assert.DoesNotContain("stackTrace", body);
     }
 }

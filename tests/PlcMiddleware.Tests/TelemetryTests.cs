@@ -3,7 +3,15 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using PlcMiddleware.Api.Hubs;
+using PlcMiddleware.Core.Enums;
+using PlcMiddleware.Core.Interfaces.Services;
+using PlcMiddleware.Core.Models.Telemetry;
+using PlcMiddleware.Services.Telemetry;
 using PlcMiddleware.Simulator;
 
 namespace PlcMiddleware.Tests;
@@ -81,6 +89,21 @@ public class TelemetryTests : IClassFixture<MiddlewareFactory>
         client.Values.Clear();
         Assert.True(await MiddlewareFactory.WaitUntilAsync(() => Task.FromResult(
             client.Values.Any(v => v.GetProperty("tagName").GetString() == "Temperature" && v.GetProperty("value").GetInt32() == 8))));
+    }
+
+    [Fact]
+    public async Task TelemetryPublisher_through_its_interface_reaches_the_plc_group()
+    {
+        await using var client = await ConnectAsync(_factory);
+        await client.Connection.InvokeAsync("SubscribeToPlc", "plc-x");
+        ITelemetryPublisher publisher = new TelemetryPublisher(NullLogger<TelemetryPublisher>.Instance,
+            _factory.Services.GetRequiredService<IHubContext<TelemetryHub, ITelemetryHubClient>>());
+
+        await publisher.PublishTagValuesAsync("plc-x", [new TagValue("Level", 9, Quality.Good, DateTime.UtcNow)], default);
+        await publisher.PublishConnectionStatusAsync("plc-x", false, default);
+
+        Assert.True(await MiddlewareFactory.WaitUntilAsync(() => Task.FromResult(
+            client.Values.Any(v => v.GetProperty("tagName").GetString() == "Level") && client.Connected.Contains(false))));
     }
 
     [Fact]

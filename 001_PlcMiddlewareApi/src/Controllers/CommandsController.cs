@@ -7,6 +7,7 @@ using PlcMiddleware.Core.Interfaces.Commands;
 using PlcMiddleware.Core.Interfaces.Governance;
 using PlcMiddleware.Core.Enums;
 using PlcMiddleware.Core.Models.Commands;
+using PlcMiddleware.Data.Repositories;
 
 namespace PlcMiddleware.Api.Controllers;
 
@@ -21,15 +22,18 @@ public class CommandsController : ControllerBase
     private readonly ILogger<CommandsController> _logger;
     private readonly ICommandPipeline _commandPipeline;
     private readonly IPolicyEvaluator _policyEvaluator;
+    private readonly ICommandStatusRepository _statusRepository;
 
     public CommandsController(
         ILogger<CommandsController> logger,
         ICommandPipeline commandPipeline,
-        IPolicyEvaluator policyEvaluator)
+        IPolicyEvaluator policyEvaluator,
+        ICommandStatusRepository statusRepository)
     {
         _logger = logger;
         _commandPipeline = commandPipeline;
         _policyEvaluator = policyEvaluator;
+        _statusRepository = statusRepository;
     }
 
     /// <summary>
@@ -149,6 +153,17 @@ public class CommandsController : ControllerBase
 
         try
         {
+            if (!User.CanIntegrationClientWrite())
+            {
+                return Forbid();
+            }
+
+            var status = await _statusRepository.GetByCorrelationIdAsync(correlationId, ct);
+            if (!User.CanIntegrationClientAccessPlc(status?.PlcId ?? string.Empty))
+            {
+                return Forbid();
+            }
+
             var result = await _commandPipeline.ConfirmCommandAsync(
                 correlationId, request.ConfirmationToken, ct);
 
@@ -225,6 +240,19 @@ public class CommandsController : ControllerBase
 
         try
         {
+            if (!User.CanIntegrationClientWrite())
+            {
+                return Forbid();
+            }
+
+            // The PLC of the command comes from its stored status; an unknown command gets no PLC,
+            // which a client limited to some PLCs may not touch.
+            var status = await _statusRepository.GetByCorrelationIdAsync(correlationId, ct);
+            if (!User.CanIntegrationClientAccessPlc(status?.PlcId ?? string.Empty))
+            {
+                return Forbid();
+            }
+
             var cancelled = await _commandPipeline.CancelCommandAsync(
                 correlationId, User.Identity?.Name ?? "Anonymous", ct);
 

@@ -97,9 +97,9 @@ public sealed class ConfigController : ControllerBase
             }
             Console.WriteLine($"❌ Inner Exceptions: {string.Join(" | ", innerMessages)}");
             Console.WriteLine($"❌ StackTrace: {ex.StackTrace}");
-            // Any other failure from the save becomes a 500 whose body carries the message, inner
-            // messages and stack trace.
-            return StatusCode(500, new { message = ex.Message, innerMessages, stackTrace = ex.StackTrace });
+            // Any other failure from the save becomes a 500 with a generic message; the details
+            // stay in the console output above.
+            return StatusCode(500, new { message = "Error al guardar la configuración" });
         }
     }
 

@@ -161,13 +161,14 @@ public class HealthController : ControllerBase
         try
         {
             var config = await _configManager.GetConfigurationAsync(ct);
+            using var process = System.Diagnostics.Process.GetCurrentProcess();
             var response = new SystemInfoResponse
             {
                 Version = GetType().Assembly.GetName().Version?.ToString() ?? "Unknown",
                 Environment = config.Middleware.Environment,
                 InstanceId = config.Middleware.InstanceId,
-                StartTime = System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime(),
-                Uptime = DateTime.UtcNow - System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime(),
+                StartTime = process.StartTime.ToUniversalTime(),
+                Uptime = DateTime.UtcNow - process.StartTime.ToUniversalTime(),
                 PlcCount = config.Plcs.Count,
                 TotalTags = config.Plcs.Sum(p => p.Tags.Count)
             };

@@ -310,6 +310,7 @@ public class CommandHub : Hub
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error liberando control");
+            throw;
         }
     }
 

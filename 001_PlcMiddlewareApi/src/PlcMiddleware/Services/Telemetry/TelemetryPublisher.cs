@@ -6,9 +6,8 @@ using PlcMiddleware.Core.Models.Telemetry;
 namespace PlcMiddleware.Services.Telemetry;
 
 /// <summary>
-/// Two publish paths share one name: callers typed as ITelemetryPublisher reach the explicit
-/// methods below, which broadcast to all clients, while callers typed as this class reach the
-/// group-based methods.
+/// Callers typed as ITelemetryPublisher reach the explicit methods below, which hand over to the
+/// group-based methods that callers typed as this class reach.
 /// </summary>
 public class TelemetryPublisher : ITelemetryPublisher
 {
@@ -78,17 +77,13 @@ public class TelemetryPublisher : ITelemetryPublisher
         }
     }
 
-    /// <summary>
-    /// Sends the raw TagValue list, not the DTO, under a different method name than the group path
-    /// uses.
-    /// </summary>
     Task ITelemetryPublisher.PublishTagValuesAsync(string plcId, IReadOnlyList<TagValue> values, CancellationToken ct)
     {
-        return _hubContext.Clients.All.SendAsync("PublishTagValues", plcId, values, ct);
+        return PublishTagValuesAsync(plcId, values, ct);
     }
 
     Task ITelemetryPublisher.PublishConnectionStatusAsync(string plcId, bool isConnected, CancellationToken ct)
     {
-        return _hubContext.Clients.All.SendAsync("MethodPublishConnectionStatus", plcId, isConnected, ct);
+        return PublishConnectionStatusAsync(plcId, isConnected, null, ct);
     }
 }
