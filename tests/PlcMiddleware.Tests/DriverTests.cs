@@ -1,4 +1,7 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
@@ -9,6 +12,7 @@ using PlcMiddleware.Core.Models.Configuration;
 using PlcMiddleware.Core.Models.Telemetry;
 using PlcMiddleware.Drivers;
 using PlcMiddleware.Drivers.Bacnet;
+using PlcMiddleware.Drivers.Siemens;
 using PlcMiddleware.Simulator;
 
 namespace PlcMiddleware.Tests;
@@ -161,5 +165,97 @@ public class DriverTests
                 .Values is [{ Quality: Quality.Good, Value: true }]);
             Assert.True(landed, p.Id);
         }
+    }
+
+    // A value whose conversion waits until the test lets it go, which holds a write inside the driver's gate.
+    public class HeldValue : DispatchProxy
+    {
+        public readonly SemaphoreSlim Entered = new(0);
+        public readonly ManualResetEventSlim Go = new();
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            Entered.Release();
+            Go.Wait();
+            throw new InvalidCastException();
+        }
+    }
+
+    [Theory]
+    [InlineData(PlcType.ModbusTcp, """{"UnitId":"1"}""", "C:3")]
+    [InlineData(PlcType.BeckhoffAds, """{"AmsPort":"851"}""", "MAIN.bHeld")]
+    [InlineData(PlcType.BacnetIp, """{"DeviceInstance":"1002"}""", "BV:1")]
+    public async Task Disconnect_during_a_write_lets_it_and_the_write_waiting_behind_it_fail_cleanly(PlcType type, string settings, string address)
+    {
+        var ct = CancellationToken.None;
+        await using var modbus = new ModbusTcpServer();
+        modbus.Start();
+        var driver = Driver(type);
+        var plc = Plc($"held-{type}", type, "127.0.0.1", type == PlcType.ModbusTcp ? modbus.Port : 47809, settings);
+        await driver.ConnectAsync(plc, ct);
+        var value = DispatchProxy.Create<IConvertible, HeldValue>();
+        var hold = (HeldValue)(object)value;
+
+        var held = Task.Run(() => driver.WriteAsync(plc.Id, new TagWriteRequest("Held", address, DataType.Bool, value), ct));
+        await hold.Entered.WaitAsync();
+        var waiting = driver.WriteAsync(plc.Id, new TagWriteRequest("Next", address, DataType.Bool, Json("true")), ct);
+        await driver.DisconnectAsync(plc.Id, ct);
+        hold.Go.Set();
+
+        Assert.False((await held).Success);
+        Assert.False((await waiting.WaitAsync(TimeSpan.FromSeconds(5))).Success);
+    }
+
+    [Fact]
+    public async Task Modbus_write_to_a_silent_plc_times_out_and_its_late_reply_leaves_the_next_read_intact()
+    {
+        var ct = CancellationToken.None;
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // The device answers the write only once the next request (a read) has come in, then the read.
+        var device = Task.Run(async () =>
+        {
+            using var peer = await listener.AcceptTcpClientAsync();
+            var stream = peer.GetStream();
+            byte[] write = new byte[12], read = new byte[12];
+            await stream.ReadExactlyAsync(write);
+            await stream.ReadExactlyAsync(read);
+            await stream.WriteAsync(write);
+            await stream.WriteAsync(new byte[] { read[0], read[1], 0, 0, 0, 5, read[6], 3, 2, 0, 42 });
+        });
+        var driver = Driver(PlcType.ModbusTcp);
+        var plc = Plc("late-mb", PlcType.ModbusTcp, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, """{"UnitId":"1"}""");
+        plc.Connection.TimeoutMs = 300;
+        await driver.ConnectAsync(plc, ct);
+
+        var written = await driver.WriteAsync(plc.Id, new TagWriteRequest("W", "HR:5", DataType.Int16, Json("7")), ct)
+            .WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(written.Success);
+        var read = await driver.ReadAsync(plc.Id, [new TagReadRequest("R", "HR:9", DataType.Int16)], ct);
+        Assert.Equal("R=42 Good", string.Join(' ', read.Values.Select(v => $"{v.TagName}={v.Value} {v.Quality}")));
+        await device;
+    }
+
+    [Theory]
+    [InlineData("MW10", DataType.Int16, "M 10 0 2")]
+    [InlineData("MD4", DataType.Real, "M 4 0 4")]
+    [InlineData("IW2", DataType.UInt16, "I 2 0 2")]
+    [InlineData("ID6", DataType.Int32, "I 6 0 4")]
+    [InlineData("QW0", DataType.Int16, "Q 0 0 2")]
+    [InlineData("QD8", DataType.UInt32, "Q 8 0 4")]
+    public void S7_merker_input_and_output_word_and_dword_addresses_parse(string address, DataType type, string expected)
+    {
+        var (area, _, offset, bit, length) = S7AddressParser.Parse(address, type);
+        Assert.Equal(expected, $"{area} {offset} {bit} {length}");
+    }
+
+    [Fact]
+    public async Task Siemens_disconnect_with_a_cancelled_token_still_forgets_the_plc()
+    {
+        var driver = Driver(PlcType.SiemensS7);
+        var plc = Plc("s7-stop", PlcType.SiemensS7, "127.0.0.1", 102, """{"Rack":"0","Slot":"1","CpuType":"40"}""");
+        await driver.ConnectAsync(plc, CancellationToken.None);
+        await driver.DisconnectAsync(plc.Id, new CancellationToken(canceled: true));
+        Assert.Equal(DateTime.MinValue, (await driver.GetConnectionStatusAsync(plc.Id, CancellationToken.None)).LastConnectedUtc);
     }
 }

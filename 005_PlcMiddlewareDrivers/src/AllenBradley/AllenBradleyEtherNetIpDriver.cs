@@ -146,6 +146,10 @@ public sealed class AllenBradleyEtherNetIpDriver : IPlcDriver
                 var value = await ReadSingleAsync(state, tag, ct);
                 values.Add(new TagValue(tag.TagName, value, Quality.Good, readTime));
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 // A failed tag does not fail the batch: it gets a default value with Bad quality,

@@ -988,12 +988,12 @@ public sealed partial class BacnetIpDriver : IPlcDriver, IBacnetDiagnosticsDrive
 
         /// <summary>
         /// IsConnected is cleared first, so callers still holding this state see it as
-        /// disconnected. The gate and client are then disposed.
+        /// disconnected. The client is then disposed; the gate is not, so a call still holding or
+        /// awaiting it can release it.
         /// </summary>
         public void Dispose()
         {
             IsConnected = false;
-            Gate.Dispose();
             Client.Dispose();
         }
 

@@ -17,7 +17,16 @@ public sealed class BacnetIpDriverSettings
             return new BacnetIpDriverSettings();
 
         if (driverSettings is JsonElement element)
-            return JsonSerializer.Deserialize<BacnetIpDriverSettings>(element.GetRawText()) ?? new BacnetIpDriverSettings();
+        {
+            try
+            {
+                return JsonSerializer.Deserialize<BacnetIpDriverSettings>(element.GetRawText()) ?? new BacnetIpDriverSettings();
+            }
+            catch (JsonException)
+            {
+                return new BacnetIpDriverSettings();
+            }
+        }
 
         // An instance passed in is returned as is, not copied.
         if (driverSettings is BacnetIpDriverSettings typed)

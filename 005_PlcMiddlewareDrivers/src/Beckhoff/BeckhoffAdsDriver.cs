@@ -291,8 +291,8 @@ public sealed class BeckhoffAdsDriver : IPlcDriver
 
         public void Dispose()
         {
-            // Disposing the gate while a caller waits on it makes that caller's Release throw.
-            Gate.Dispose();
+            // The gate is not disposed: a read or write still holding or awaiting it must be able to
+            // release it, and then fails on the disposed client.
             Client.Dispose();
         }
     }

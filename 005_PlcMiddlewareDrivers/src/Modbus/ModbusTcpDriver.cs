@@ -40,6 +40,7 @@ public sealed class ModbusTcpDriver : IPlcDriver
         _logger.LogInformation("Conectando a PLC ModbusTCP {PlcId} en {Ip}:{Port} (UnitId={UnitId})",
             plc.Id, ip, port, settings.UnitId);
 
+        TcpClient? client = null;
         try
         {
             // Drop and close any previous socket first so a reconnect never leaves two live
@@ -49,7 +50,7 @@ public sealed class ModbusTcpDriver : IPlcDriver
                 await existingState.DisposeAsync();
             }
 
-            var client = new TcpClient
+            client = new TcpClient
             {
                 NoDelay = true
             };
@@ -91,6 +92,8 @@ public sealed class ModbusTcpDriver : IPlcDriver
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error conectando PLC {PlcId} (Modbus TCP)", plc.Id);
+            // The client is never stored on failure, so its socket is closed here.
+            client?.Dispose();
             // Every failure, including timeout and cancellation, surfaces as
             // PlcConnectionException carrying the PLC id.
             throw new PlcConnectionException(
@@ -277,6 +280,11 @@ public sealed class ModbusTcpDriver : IPlcDriver
 
         try
         {
+            // As for reads, the request is bounded by the timeout on top of the caller token, so a
+            // PLC that stops answering cannot hold the gate.
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(state.TimeoutMs);
+
             var parsed = ModbusAddressParser.Parse(request.Address, request.DataType, state.Settings);
 
             var normalized = NormalizeJsonValue(request.Value);
@@ -292,7 +300,7 @@ public sealed class ModbusTcpDriver : IPlcDriver
                 // JSON values are unwrapped first so true, false, numbers and "true"/"false"
                 // strings all convert.
                 var b = Convert.ToBoolean(normalized);
-                await WriteSingleCoilAsync(state, parsed.Offset, b, ct);
+                await WriteSingleCoilAsync(state, parsed.Offset, b, timeout.Token);
                 return new DriverWriteResult(true, null, null, DateTime.UtcNow);
             }
 
@@ -311,11 +319,11 @@ public sealed class ModbusTcpDriver : IPlcDriver
                 // A single register is sent big-endian as produced by the mapper: bytes 0x12, 0x34
                 // give 0x1234.
                 ushort registerValue = (ushort)((dataBytes[0] << 8) | dataBytes[1]);
-                await WriteSingleRegisterAsync(state, parsed.Offset, registerValue, ct);
+                await WriteSingleRegisterAsync(state, parsed.Offset, registerValue, timeout.Token);
             }
             else
             {
-                await WriteMultipleRegistersAsync(state, parsed.Offset, quantity, dataBytes, ct);
+                await WriteMultipleRegistersAsync(state, parsed.Offset, quantity, dataBytes, timeout.Token);
             }
 
             return new DriverWriteResult(true, null, null, DateTime.UtcNow);
@@ -498,6 +506,13 @@ public sealed class ModbusTcpDriver : IPlcDriver
         await state.Stream.FlushAsync(ct);
 
         var header = await ReadExactAsync(state.Stream, 7, ct);
+        // A late reply to an earlier request that timed out is read whole and skipped, so the
+        // stream stays aligned and this request's own reply is found after it.
+        while (ReadUInt16BE(header, 0) != txId && ReadUInt16BE(header, 2) == 0 && ReadUInt16BE(header, 4) > 1)
+        {
+            await ReadExactAsync(state.Stream, ReadUInt16BE(header, 4) - 1, ct);
+            header = await ReadExactAsync(state.Stream, 7, ct);
+        }
 
         ushort rxTxId = ReadUInt16BE(header, 0);
         ushort rxProtoId = ReadUInt16BE(header, 2);
@@ -658,8 +673,9 @@ public sealed class ModbusTcpDriver : IPlcDriver
 
         public async ValueTask DisposeAsync()
         {
-            // Each close is guarded separately so one failure does not skip the rest.
-            try { Gate?.Dispose(); } catch { }
+            // Each close is guarded separately so one failure does not skip the rest. The gate is
+            // left undisposed: a read or write still holding or awaiting it must be able to
+            // release it, and then fails on the closed stream.
             try { Stream?.Close(); } catch { }
             try { Client?.Close(); } catch { }
             await ValueTask.CompletedTask;

@@ -76,9 +76,9 @@ public static class S7AddressParser
     private static (string Area, int DbNumber, int Offset, int BitOffset, int Length) ParseMerker(string address, DataType dataType)
     {
         // Formato: M0.0, MW0, MD0
-        var parts = address.Substring(1).Split('.');
-        // Parsing starts right after the area letter, so "M10.2" gives offset 10, bit 2. A size
-        // letter such as "MW10" leaves "W10", and int.Parse throws on it.
+        var parts = address.Substring(1).TrimStart('B', 'W', 'D').Split('.');
+        // Parsing starts after the area letter and any size letter (B, W, D), so "M10.2" gives
+        // offset 10, bit 2, and "MW10" offset 10.
         var offset = int.Parse(parts[0]);
         var bitOffset = parts.Length > 1 ? int.Parse(parts[1]) : 0;
         var length = SiemensDataTypeMapper.GetSizeInBytes(dataType);
@@ -89,7 +89,7 @@ public static class S7AddressParser
     private static (string Area, int DbNumber, int Offset, int BitOffset, int Length) ParseInput(string address, DataType dataType)
     {
         // Formato: I0.0, IW0, ID0
-        var parts = address.Substring(1).Split('.');
+        var parts = address.Substring(1).TrimStart('B', 'W', 'D').Split('.');
         var offset = int.Parse(parts[0]);
         var bitOffset = parts.Length > 1 ? int.Parse(parts[1]) : 0;
         var length = SiemensDataTypeMapper.GetSizeInBytes(dataType);
@@ -100,7 +100,7 @@ public static class S7AddressParser
     private static (string Area, int DbNumber, int Offset, int BitOffset, int Length) ParseOutput(string address, DataType dataType)
     {
         // Formato: Q0.0, QW0, QD0
-        var parts = address.Substring(1).Split('.');
+        var parts = address.Substring(1).TrimStart('B', 'W', 'D').Split('.');
         var offset = int.Parse(parts[0]);
         var bitOffset = parts.Length > 1 ? int.Parse(parts[1]) : 0;
         var length = SiemensDataTypeMapper.GetSizeInBytes(dataType);

@@ -97,7 +97,9 @@ public class SiemensS7Driver : IPlcDriver
             // way.
             if (_connections.TryRemove(plcId, out var plc))
             {
-                await Task.Run(() => plc.Close(), ct);
+                // Not bound to the token: a cancelled one (as at shutdown) would skip the close and
+                // the removals below.
+                await Task.Run(() => plc.Close());
                 _logger.LogInformation("PLC {PlcId} desconectado", plcId);
             }
 
@@ -145,6 +147,10 @@ public class SiemensS7Driver : IPlcDriver
                         Quality.Good,
                         readTime));
                 }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, 
@@ -164,6 +170,10 @@ public class SiemensS7Driver : IPlcDriver
             // Success stays true even when some tags came back Bad. It is false only if the loop
             // itself fails.
             return new TagReadResult(plcId, values, readTime, true);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
         }
         catch (Exception ex)
         {
