@@ -3,6 +3,9 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using PlcMiddleware.Data.Repositories;
 
 namespace PlcMiddleware.Tests;
 
@@ -41,6 +44,44 @@ public class CommandTests
         Assert.Equal(HttpStatusCode.OK, confirmed.StatusCode);
         await WaitForStatusAsync(client, id, "Applied");
         Assert.Equal(321, factory.Modbus.HoldingRegisters[0]);
+    }
+
+    [Fact]
+    public async Task Status_query_does_not_hand_out_the_confirmation_token()
+    {
+        using var factory = new MiddlewareFactory();
+        factory.Settings[SpeedConfirmation] = "true";
+        var submitted = await SubmitAsync(factory.CreateClient("op", "Operator"), "SpeedCommand", 321);
+        var token = submitted.GetProperty("confirmationToken").GetString()!;
+
+        var status = await factory.CreateClient("other", "Operator").GetStringAsync($"/api/commands/{submitted.GetProperty("correlationId").GetString()}");
+
+        Assert.Contains("PendingConfirmation", status);
+        Assert.DoesNotContain(token, status);
+    }
+
+    [Fact]
+    public async Task Confirmation_refused_for_ownership_can_be_retried_once_the_lease_is_held()
+    {
+        using var factory = new MiddlewareFactory();
+        factory.Settings[SpeedConfirmation] = "true";
+        factory.Settings["Middleware:Plcs:0:Tags:1:WritePolicy:OwnershipRequired"] = "true";
+        var client = factory.CreateClient("op", "Operator");
+        const string acquire = "/api/ownership/modbus-1/SpeedCommand/acquire";
+        var lease = await (await client.PostAsync(acquire, null)).Content.ReadFromJsonAsync<JsonElement>();
+        var submitted = await SubmitAsync(client, "SpeedCommand", 654);
+        var id = submitted.GetProperty("correlationId").GetString()!;
+        var body = new { confirmationToken = submitted.GetProperty("confirmationToken").GetString() };
+        await client.DeleteAsync($"/api/ownership/{lease.GetProperty("leaseId").GetString()}");
+
+        var refused = await client.PostAsJsonAsync($"/api/commands/{id}/confirm", body);
+        await client.PostAsync(acquire, null);
+        var confirmed = await client.PostAsJsonAsync($"/api/commands/{id}/confirm", body);
+
+        Assert.Equal("OWNERSHIP_REQUIRED", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("errorCode").GetString());
+        Assert.Equal(HttpStatusCode.OK, confirmed.StatusCode);
+        await WaitForStatusAsync(client, id, "Applied");
+        Assert.Equal(654, factory.Modbus.HoldingRegisters[0]);
     }
 
     [Fact]
@@ -147,6 +188,30 @@ public class CommandTests
 
         Assert.Equal("ACK_TIMEOUT", status.GetProperty("errorCode").GetString());
         Assert.False(modbus.Coils[100]);
+    }
+
+    [Fact]
+    public async Task Shutdown_during_a_handshake_clears_the_request_bit_and_keeps_the_outcome()
+    {
+        using var factory = new MiddlewareFactory();
+        const string handshake = "Middleware:Plcs:0:Tags:1:Ack:";
+        factory.Settings[handshake + "Mode"] = "ProcessHandshake";
+        factory.Settings[handshake + "Handshake:SequenceAddress"] = "HR:100";
+        factory.Settings[handshake + "Handshake:RequestBitAddress"] = "C:100";
+        factory.Settings[handshake + "Handshake:AckSequenceAddress"] = "HR:102";
+        factory.Settings[handshake + "Handshake:AckBitAddress"] = "C:101";
+        factory.Settings[handshake + "Handshake:AckTimeoutMs"] = "30000";
+        var submitted = await SubmitAsync(factory.CreateClient("op", "Operator"), "SpeedCommand", 42);
+        Assert.True(await MiddlewareFactory.WaitUntilAsync(() => Task.FromResult(factory.Modbus.Coils[100])));
+
+        using var scope = factory.Services.CreateScope();
+        var statuses = scope.ServiceProvider.GetRequiredService<ICommandStatusRepository>();
+
+        await factory.Services.GetRequiredService<IHost>().StopAsync();
+
+        Assert.False(factory.Modbus.Coils[100]);
+        var row = await statuses.GetByCorrelationIdAsync(submitted.GetProperty("correlationId").GetString()!);
+        Assert.Equal("ACK_CANCELLED", row!.FailureCode);
     }
 
     [Fact]

@@ -37,6 +37,32 @@ public class ConfigTests : IClassFixture<MiddlewareFactory>
     }
 
     [Fact]
+    public async Task Configuration_applied_after_one_with_nothing_to_poll_is_polled()
+    {
+        using var factory = new MiddlewareFactory();
+        for (var i = 0; i < 4; i++)
+        {
+            factory.Settings[$"Middleware:Plcs:0:Tags:{i}:PollGroupId"] = "none";
+        }
+
+        var admin = factory.CreateClient("ana", "Admin");
+        var config = await admin.GetFromJsonAsync<JsonNode>("/api/config/current");
+        foreach (var tag in config!["plcs"]![0]!["tags"]!.AsArray())
+        {
+            tag!["pollGroupId"] = "fast";
+        }
+
+        factory.Modbus.InputRegisters[0] = 2468;
+        // Lets the worker get through the snapshot that has nothing to poll first.
+        await Task.Delay(500);
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/config/current", config)).StatusCode);
+
+        var snapshots = factory.Services.GetRequiredService<ILiveTelemetrySnapshotStore>();
+        Assert.True(await MiddlewareFactory.WaitUntilAsync(() => Task.FromResult(
+            snapshots.GetValues("modbus-1").Any(v => v.TagName == "Temperature" && Convert.ToInt32(v.Value) == 2468))));
+    }
+
+    [Fact]
     public async Task Invalid_configuration_is_refused_with_the_errors_and_not_written()
     {
         var admin = _factory.CreateClient("ana", "Admin");

@@ -90,18 +90,20 @@ namespace PlcMiddleware.Services.Commands
                 
                 // 3. Esperar a que el PLC responda con ACK y mismo número de secuencia
                 using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                // The timeout covers only the polling. The writes before it, the reads inside it and
-                // the request-bit reset after it use the caller's token alone, so the timeout never
-                // cuts a request off with its reply still unread on the connection.
+                // The timeout covers only the polling. The writes before it and the reads inside it
+                // use the caller's token alone, so the timeout never cuts a request off with its reply
+                // still unread on the connection; the request-bit reset after it uses no token, so it
+                // still runs when the caller has cancelled.
                 timeoutCts.CancelAfter(handshake.AckTimeoutMs);
                 
-                // Returns false on timeout instead of throwing. The request bit is therefore still
-                // cleared on that path.
+                // Returns false on timeout or cancellation instead of throwing. The request bit is
+                // therefore still cleared on both paths; a cancellation is then reported as such.
                 var ackReceived = await WaitForAckBit(driver, plc.Id, handshake.AckSequenceAddress, 
                     handshake.AckBitAddress, sequenceNumber, timeoutCts.Token, ct);
                 
                 // 4. Quitar request bit
-                await SetRequestBit(driver, plc.Id, handshake.RequestBitAddress, false, ct);
+                await SetRequestBit(driver, plc.Id, handshake.RequestBitAddress, false, CancellationToken.None);
+                ct.ThrowIfCancellationRequested();
                 
                 if (ackReceived)
                 {

@@ -177,10 +177,10 @@ public class CommandPipeline : ICommandPipeline
                 var confirmationToken = CreateConfirmationToken(cmd, requiresOwnership);
                 _pendingConfirmations.TryAdd(cmd.CorrelationId, confirmationToken);
 
-                // The token is returned only as the FailureReason of the pending result, and it is
-                // also saved to the status store.
+                // The token is returned only as the FailureReason of the pending result; the status
+                // store keeps the result without it, so a status query does not hand it out.
                 var pendingResult = CreatePendingConfirmationResult(cmd, confirmationToken.Token);
-                await SaveCommandStatus(cmd, pendingResult, ct);
+                await SaveCommandStatus(cmd, pendingResult with { FailureReason = null }, ct);
 
                 _logger.LogInformation("Comando {CorrelationId} esperando confirmación", cmd.CorrelationId);
                 return pendingResult;
@@ -264,16 +264,23 @@ public class CommandPipeline : ICommandPipeline
 
         var cmd = token.OriginalCommand;
 
-        // Removed before the ownership check, so a confirmation that fails ownership cannot be
-        // retried; the stored status stays PendingConfirmation.
-        _pendingConfirmations.TryRemove(correlationId, out _);
+        // Removed before the ownership check; only the call that removes it goes on, so two
+        // confirmations of the same command cannot both queue it.
+        if (!_pendingConfirmations.TryRemove(correlationId, out _))
+        {
+            return CreateErrorResult(cmd, CommandStatus.Rejected, "CONFIRMATION_NOT_FOUND",
+                "No se encontró comando pendiente de confirmación");
+        }
 
         if (token.RequiresOwnership)
         {
             var ownershipError = await EnsureOwnershipAsync(cmd, ct);
             if (ownershipError != null)
             {
-                // Unlike in submit, this rejection is neither saved nor audited.
+                // Unlike in submit, this rejection is neither saved nor audited; as with a wrong
+                // token, the pending entry is put back, so the confirmation can be retried or the
+                // command cancelled.
+                _pendingConfirmations.TryAdd(correlationId, token);
                 return ownershipError;
             }
         }

@@ -163,6 +163,13 @@ public class PolicyEngine : IPolicyEngine
 
     private bool TryConvertToDouble(object? value, out double result)
     {
+        // Convert.ToDouble turns null into zero, which is no number to check a range against.
+        if (value is null)
+        {
+            result = 0;
+            return false;
+        }
+
         try
         {
             result = Convert.ToDouble(value);

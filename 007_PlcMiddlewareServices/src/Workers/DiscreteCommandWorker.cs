@@ -145,7 +145,9 @@ public sealed class DiscreteCommandWorker : BackgroundService
             commandEntity.FailureReason = result.FailureReason;
             commandEntity.RoundTripMs = result.RoundTripMs;
 
-            await statusRepository.AddOrUpdateAsync(commandEntity, ct);
+            // Saved without the token: the command has run, so its outcome is kept even when
+            // shutdown cancelled it meanwhile.
+            await statusRepository.AddOrUpdateAsync(commandEntity, CancellationToken.None);
 
             _logger.LogInformation(
                 "Comando {CorrelationId} completado con estado {Status}",
@@ -158,8 +160,8 @@ public sealed class DiscreteCommandWorker : BackgroundService
 
             // Marcar como fallido
             commandEntity.Status = CommandStatus.Failed.ToString();
-            // Parse errors in ValueJson or IngressMode also land here, as does cancellation during
-            // execution.
+            // Parse errors in ValueJson or IngressMode also land here. Cancellation during
+            // execution does not: the executor returns it as a result, saved above.
             commandEntity.FailureCode = "WORKER_EXECUTION_ERROR";
             commandEntity.FailureReason = ex.Message;
             commandEntity.CompletedAtUtc = DateTime.UtcNow;

@@ -146,8 +146,9 @@ public sealed class PollingWorker : BackgroundService
                 // All polling tasks have finished
                 await pollingTask;
                 // Reached only when every poll task has returned, such as all groups having no
-                // tags or unsupported types; the worker then ends without waiting for changes.
-                break;
+                // tags or unsupported types; as with no groups, wait for a change and restart.
+                await changeTask;
+                continue;
             }
         }
         catch (OperationCanceledException)
@@ -324,6 +325,10 @@ public sealed class PollingWorker : BackgroundService
     {
         _logger.LogInformation("Deteniendo PollingWorker...");
 
+        // Called before disconnecting, so no poll loop is left to reconnect a PLC once it is
+        // disconnected.
+        await base.StopAsync(cancellationToken);
+
         // Desconectar PLCs
         try
         {
@@ -355,9 +360,6 @@ public sealed class PollingWorker : BackgroundService
             _logger.LogError(ex, "Error desconectando PLCs");
         }
 
-        // Called after disconnecting, so poll loops may still be running and reading while drivers
-        // disconnect.
-        await base.StopAsync(cancellationToken);
         _logger.LogInformation("PollingWorker detenido");
     }
 
