@@ -3,9 +3,10 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using PlcMiddleware.Data.Repositories;
+using PlcMiddleware.Data;
 
 namespace PlcMiddleware.Tests;
 
@@ -205,12 +206,13 @@ public class CommandTests
         Assert.True(await MiddlewareFactory.WaitUntilAsync(() => Task.FromResult(factory.Modbus.Coils[100])));
 
         using var scope = factory.Services.CreateScope();
-        var statuses = scope.ServiceProvider.GetRequiredService<ICommandStatusRepository>();
+        var database = scope.ServiceProvider.GetRequiredService<MiddlewareDbContext>().Database.GetConnectionString();
 
         await factory.Services.GetRequiredService<IHost>().StopAsync();
 
         Assert.False(factory.Modbus.Coils[100]);
-        var row = await statuses.GetByCorrelationIdAsync(submitted.GetProperty("correlationId").GetString()!);
+        await using var db = new MiddlewareDbContext(new DbContextOptionsBuilder<MiddlewareDbContext>().UseSqlite(database).Options);
+        var row = await db.CommandStatus.FindAsync(submitted.GetProperty("correlationId").GetString());
         Assert.Equal("ACK_CANCELLED", row!.FailureCode);
     }
 
