@@ -153,13 +153,7 @@ public class CommandsController : ControllerBase
 
         try
         {
-            if (!User.CanIntegrationClientWrite())
-            {
-                return Forbid();
-            }
-
-            var status = await _statusRepository.GetByCorrelationIdAsync(correlationId, ct);
-            if (!User.CanIntegrationClientAccessPlc(status?.PlcId ?? string.Empty))
+            if (!await CanWriteCommandAsync(correlationId, ct))
             {
                 return Forbid();
             }
@@ -240,15 +234,7 @@ public class CommandsController : ControllerBase
 
         try
         {
-            if (!User.CanIntegrationClientWrite())
-            {
-                return Forbid();
-            }
-
-            // The PLC of the command comes from its stored status; an unknown command gets no PLC,
-            // which a client limited to some PLCs may not touch.
-            var status = await _statusRepository.GetByCorrelationIdAsync(correlationId, ct);
-            if (!User.CanIntegrationClientAccessPlc(status?.PlcId ?? string.Empty))
+            if (!await CanWriteCommandAsync(correlationId, ct))
             {
                 return Forbid();
             }
@@ -276,6 +262,23 @@ public class CommandsController : ControllerBase
     }
 
     // Métodos auxiliares
+
+    /// <summary>
+    /// The checks submit makes, for a command already submitted: write right, then access to the
+    /// command's PLC, taken from its stored status. An unknown command gets no PLC, which a client
+    /// limited to some PLCs may not touch.
+    /// </summary>
+    private async Task<bool> CanWriteCommandAsync(string correlationId, CancellationToken ct)
+    {
+        if (!User.CanIntegrationClientWrite())
+        {
+            return false;
+        }
+
+        var status = await _statusRepository.GetByCorrelationIdAsync(correlationId, ct);
+        return User.CanIntegrationClientAccessPlc(status?.PlcId ?? string.Empty);
+    }
+
     private string GetStatusMessage(WriteResult result)
     {
         return result.Status switch
