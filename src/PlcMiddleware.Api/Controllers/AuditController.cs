@@ -6,10 +6,10 @@ using PlcMiddleware.Data.Repositories;
 namespace PlcMiddleware.Api.Controllers;
 
 /// <summary>
-/// API de consulta del log de auditoría para el PLC 2 (command plane).
+/// API de consulta del log de auditoría del command plane.
 /// Todas las operaciones requieren rol Engineer o superior.
 ///
-/// HU10 / S10-06: endpoints de lectura del log de auditoría auth-enriquecido.
+/// Endpoints de lectura del log de auditoría auth-enriquecido.
 /// Cada entrada expone identidad autenticada, correlación con caller originador
 /// e ingress mode para investigación forense.
 /// </summary>
@@ -77,7 +77,7 @@ public class AuditController : ControllerBase
                     TagName = l.TagName,
                     CorrelationId = l.CorrelationId,
                     
-                    // Auth attribution (S10-04)
+                    // Auth attribution
                     IssuedBy = l.IssuedBy,
                     ClientId = l.ClientId,
                     IngressMode = l.IngressMode,
