@@ -41,9 +41,9 @@ public class CommandHub : Hub
     /// </summary>
     public override async Task OnConnectedAsync()
     {
-        var userId = Context.User?.Identity?.Name ?? "Anonymous";
+        var userName = Context.User?.Identity?.Name ?? "Anonymous";
         _logger.LogInformation("Cliente conectado a CommandHub: {ConnectionId}, Usuario: {User}",
-            Context.ConnectionId, userId);
+            Context.ConnectionId, userName);
 
         await base.OnConnectedAsync();
     }

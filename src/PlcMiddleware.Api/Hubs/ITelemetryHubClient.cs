@@ -20,5 +20,5 @@ public interface ITelemetryHubClient
 
     Task UnsubscribedFromTag(string plcId, string tagName);
 
-    Task SendAsync(string v, string plcId, object values, CancellationToken ct);
+    Task SendAsync(string method, string plcId, object values, CancellationToken ct);
 }
