@@ -17,7 +17,7 @@ public interface ICommandStatusRepository
     /// <summary>Adds or updates a command status record.</summary>
     Task AddOrUpdateAsync(CommandStatusEntity entity, CancellationToken ct = default);
 
-    /// <summary>Returns all non-terminal (pending/sending/unknown) command statuses across all PLCs.</summary>
+    /// <summary>Returns all pending (Accepted or Executing) command statuses across all PLCs.</summary>
     Task<IReadOnlyList<CommandStatusEntity>> GetPendingAsync(CancellationToken ct = default);
 
     /// <summary>Returns non-terminal command statuses scoped to a specific PLC.</summary>
