@@ -1,7 +1,7 @@
 namespace PlcMiddleware.Core.Interfaces.Commands
 {
     /// <summary>
-    /// Writes pending setpoints; it takes no arguments, so it works on state held elsewhere.
+    /// Writes the pending setpoints held in the setpoint buffer.
     /// </summary>
     public interface IContinuousSetpointWriter
     {

@@ -1,7 +1,7 @@
 namespace PlcMiddleware.Core.Interfaces.Governance;
 
 /// <summary>
-/// Represents the decision made by the policy engine.
+/// Represents the decision made by the policy evaluator.
 /// </summary>
 public record PolicyDecision(
     bool Allowed,
