@@ -9,6 +9,7 @@ using PlcMiddleware.Core.Interfaces.Governance;
 using PlcMiddleware.Core.Interfaces.Services;
 using PlcMiddleware.Core.Models.Commands;
 using PlcMiddleware.Core.Models.Configuration;
+using PlcMiddleware.Core.Security;
 using PlcMiddleware.Data;
 using PlcMiddleware.Data.Entities;
 using PlcMiddleware.Data.Repositories;
@@ -469,7 +470,7 @@ public class CommandPipeline : ICommandPipeline
     {
         // Only principals that carry an integration client id claim are rate limited; everyone
         // else passes.
-        var clientId = user.FindFirst("vellefen_integration_client_id")?.Value;
+        var clientId = user.FindFirst(IntegrationClientClaimTypes.ClientId)?.Value;
         if (string.IsNullOrWhiteSpace(clientId))
         {
             return null;
@@ -478,7 +479,7 @@ public class CommandPipeline : ICommandPipeline
         // A missing or non-integer rate claim passes null, which leaves the limit choice to the
         // limiter.
         var maxWriteRateHz = int.TryParse(
-            user.FindFirst("vellefen_integration_client_max_write_rate_hz")?.Value,
+            user.FindFirst(IntegrationClientClaimTypes.MaxWriteRateHz)?.Value,
             System.Globalization.NumberStyles.Integer,
             System.Globalization.CultureInfo.InvariantCulture,
             out var parsedRate)
