@@ -167,7 +167,7 @@ public sealed class PollingWorker : BackgroundService
     /// Connects PLCs one after another; a failure is logged and the next PLC is still tried,
     /// leaving reconnection to the poll loops.
     /// </summary>
-    private async Task ConnectAllPlcsAsync(IReadOnlyList<PlcConfiguration> plcs, CancellationToken stoppingToken)
+    private async Task ConnectAllPlcsAsync(IReadOnlyList<PlcConfiguration> plcs, CancellationToken runToken)
     {
         foreach (var plc in plcs)
         {
@@ -176,7 +176,7 @@ public sealed class PollingWorker : BackgroundService
                 _logger.LogInformation("Conectando a PLC {PlcId}...", plc.Id);
 
                 var driver = _driverFactory.GetDriver(plc.Type);
-                await driver.ConnectAsync(plc, stoppingToken);
+                await driver.ConnectAsync(plc, runToken);
                 
                 if (driver.IsConnected(plc.Id))
                 {
@@ -197,7 +197,7 @@ public sealed class PollingWorker : BackgroundService
     private async Task PollGroupAsync(
         PlcConfiguration plc,
         PollGroupConfiguration pollGroup,
-        CancellationToken stoppingToken)
+        CancellationToken runToken)
     {
         // Validate driver type early to provide a clear diagnostic rather than surfacing as a timer error
         try
@@ -231,13 +231,13 @@ public sealed class PollingWorker : BackgroundService
         // caught here and faults this task.
         using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(pollGroup.IntervalMs));
 
-        while (!stoppingToken.IsCancellationRequested)
+        while (!runToken.IsCancellationRequested)
         {
             try
             {
                 // PeriodicTimer skips missed ticks, so a read slower than the interval delays the
                 // next read instead of queueing them.
-                await timer.WaitForNextTickAsync(stoppingToken);
+                await timer.WaitForNextTickAsync(runToken);
 
                 // Verificar si el PLC está conectado
                 if (!driver.IsConnected(plc.Id))
@@ -248,12 +248,12 @@ public sealed class PollingWorker : BackgroundService
                     {
                         // Several groups of the same PLC may each try to reconnect on the same
                         // tick, since each checks IsConnected separately.
-                        await driver.ConnectAsync(plc, stoppingToken);
+                        await driver.ConnectAsync(plc, runToken);
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "Error reconectando PLC {PlcId}", plc.Id);
-                        await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, false, stoppingToken);
+                        await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, false, runToken);
                         // Skips the read and waits for the next tick to retry.
                         continue;
                     }
@@ -264,7 +264,7 @@ public sealed class PollingWorker : BackgroundService
                     .Select(t => new TagReadRequest(t.Name, t.Address, t.DataType))
                     .ToList();
 
-                var result = await driver.ReadAsync(plc.Id, tagRequests, stoppingToken);
+                var result = await driver.ReadAsync(plc.Id, tagRequests, runToken);
 
                 if (result.Success)
                 {
@@ -273,10 +273,10 @@ public sealed class PollingWorker : BackgroundService
                         result.Values.Count, pollGroup.Id, plc.Id);
 
                     // Publicar estado de conexión exitoso
-                    await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, true, stoppingToken);
+                    await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, true, runToken);
 
                     // Publicar valores de tags
-                    await _telemetryPublisher.PublishTagValuesAsync(plc.Id, result.Values, stoppingToken);
+                    await _telemetryPublisher.PublishTagValuesAsync(plc.Id, result.Values, runToken);
 
                     // Log acumulativo de valores (solo si es necesario para debugging)
                     foreach (var val in result.Values)
@@ -292,7 +292,7 @@ public sealed class PollingWorker : BackgroundService
                         pollGroup.Id, plc.Id, result.ErrorMessage);
 
                     // Publicar estado de conexión fallido
-                    await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, false, stoppingToken);
+                    await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, false, runToken);
                 }
             }
             catch (OperationCanceledException)
@@ -305,10 +305,10 @@ public sealed class PollingWorker : BackgroundService
                     "Error en polling de grupo {GroupId} de PLC {PlcId}",
                     pollGroup.Id, plc.Id);
 
-                await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, false, stoppingToken);
+                await _telemetryPublisher.PublishConnectionStatusAsync(plc.Id, false, runToken);
                 // Throws on cancellation outside this try, which ends the task as cancelled
                 // instead of logging the stop message.
-                await Task.Delay(1000, stoppingToken);
+                await Task.Delay(1000, runToken);
             }
         }
 
