@@ -165,9 +165,9 @@ namespace PlcMiddleware.Services.Commands
         /// failures are logged and retried, not surfaced.
         /// </summary>
         private async Task<bool> WaitForAckBit(IPlcDriver driver, string plcId, string ackSequenceAddress, 
-            string ackBitAddress, uint expectedSequence, CancellationToken ct, CancellationToken readCt)
+            string ackBitAddress, uint expectedSequence, CancellationToken timeoutToken, CancellationToken readCt)
         {
-            while (!ct.IsCancellationRequested)
+            while (!timeoutToken.IsCancellationRequested)
             {
                 try
                 {
@@ -196,7 +196,7 @@ namespace PlcMiddleware.Services.Commands
                         }
                     }
                     
-                    await Task.Delay(50, ct); // Polling cada 50ms
+                    await Task.Delay(50, timeoutToken); // Polling cada 50ms
                 }
                 catch (OperationCanceledException)
                 {
@@ -207,7 +207,7 @@ namespace PlcMiddleware.Services.Commands
                     _logger.LogWarning(ex, "Error leyendo ACK bit, reintentando...");
                     try
                     {
-                        await Task.Delay(50, ct);
+                        await Task.Delay(50, timeoutToken);
                     }
                     catch (OperationCanceledException)
                     {
