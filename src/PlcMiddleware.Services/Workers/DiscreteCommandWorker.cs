@@ -87,7 +87,7 @@ public sealed class DiscreteCommandWorker : BackgroundService
             {
                 _logger.LogError(ex, "Error en DiscreteCommandWorker");
                 // This delay throws on shutdown, and that exception leaves ExecuteAsync without
-                // the log line at 190.
+                // the log line above.
                 await Task.Delay(1000, stoppingToken);
             }
         }
