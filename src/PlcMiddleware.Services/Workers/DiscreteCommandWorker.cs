@@ -94,7 +94,7 @@ public sealed class DiscreteCommandWorker : BackgroundService
     }
 
     /// <summary>
-    /// Marks the row Processing before executing, then stores the executor result; any failure
+    /// Marks the row Executing before executing, then stores the executor result; any failure
     /// stores Failed with WORKER_EXECUTION_ERROR and the exception message.
     /// </summary>
     private async Task ProcessCommandAsync(
@@ -109,7 +109,7 @@ public sealed class DiscreteCommandWorker : BackgroundService
                 "Procesando comando {CorrelationId} para {PlcId}/{TagName}",
                 commandEntity.CorrelationId, commandEntity.PlcId, commandEntity.TagName);
 
-            // Actualizar estado a Processing
+            // Actualizar estado a Executing
             commandEntity.Status = CommandStatus.Executing.ToString();
             // Saved before execution so the state is persisted while the write is in progress.
             await statusRepository.AddOrUpdateAsync(commandEntity, ct);
