@@ -120,8 +120,6 @@ public sealed class ModbusTcpDriver : IPlcDriver
                 _logger.LogWarning(ex, "Error desconectando PLC {PlcId} (Modbus TCP)", plcId);
             }
         }
-
-        await Task.CompletedTask;
     }
 
     public bool IsConnected(string plcId)
@@ -363,9 +361,9 @@ public sealed class ModbusTcpDriver : IPlcDriver
 
             var requestPdu = new byte[5];
             requestPdu[0] = fc;
-            BinaryPrimitivesWriteUInt16BE(requestPdu, 1, addr.Offset);
+            WriteUInt16BE(requestPdu, 1, addr.Offset);
             // Exactly one bit is requested, so only bit 0 of the first data byte is meaningful.
-            BinaryPrimitivesWriteUInt16BE(requestPdu, 3, 1);
+            WriteUInt16BE(requestPdu, 3, 1);
 
             var responsePdu = await SendReceiveAsync(state, requestPdu, token);
             EnsureFunctionCode(responsePdu, fc);
@@ -391,8 +389,8 @@ public sealed class ModbusTcpDriver : IPlcDriver
 
             var requestPdu = new byte[5];
             requestPdu[0] = fc;
-            BinaryPrimitivesWriteUInt16BE(requestPdu, 1, addr.Offset);
-            BinaryPrimitivesWriteUInt16BE(requestPdu, 3, addr.Quantity);
+            WriteUInt16BE(requestPdu, 1, addr.Offset);
+            WriteUInt16BE(requestPdu, 3, addr.Quantity);
 
             var responsePdu = await SendReceiveAsync(state, requestPdu, token);
             EnsureFunctionCode(responsePdu, fc);
@@ -428,11 +426,11 @@ public sealed class ModbusTcpDriver : IPlcDriver
     {
         var requestPdu = new byte[5];
         requestPdu[0] = 0x05;
-        BinaryPrimitivesWriteUInt16BE(requestPdu, 1, offset);
+        WriteUInt16BE(requestPdu, 1, offset);
 
         // Modbus encodes coil ON as 0xFF00 and OFF as 0x0000; other values are protocol errors.
         ushort wireValue = value ? (ushort)0xFF00 : (ushort)0x0000;
-        BinaryPrimitivesWriteUInt16BE(requestPdu, 3, wireValue);
+        WriteUInt16BE(requestPdu, 3, wireValue);
 
         var responsePdu = await SendReceiveAsync(state, requestPdu, ct);
         EnsureFunctionCode(responsePdu, 0x05);
@@ -449,8 +447,8 @@ public sealed class ModbusTcpDriver : IPlcDriver
     {
         var requestPdu = new byte[5];
         requestPdu[0] = 0x06;
-        BinaryPrimitivesWriteUInt16BE(requestPdu, 1, offset);
-        BinaryPrimitivesWriteUInt16BE(requestPdu, 3, value);
+        WriteUInt16BE(requestPdu, 1, offset);
+        WriteUInt16BE(requestPdu, 3, value);
 
         var responsePdu = await SendReceiveAsync(state, requestPdu, ct);
         EnsureFunctionCode(responsePdu, 0x06);
@@ -472,8 +470,8 @@ public sealed class ModbusTcpDriver : IPlcDriver
 
         var requestPdu = new byte[6 + dataBytes.Length];
         requestPdu[0] = 0x10;
-        BinaryPrimitivesWriteUInt16BE(requestPdu, 1, offset);
-        BinaryPrimitivesWriteUInt16BE(requestPdu, 3, quantity);
+        WriteUInt16BE(requestPdu, 1, offset);
+        WriteUInt16BE(requestPdu, 3, quantity);
         requestPdu[5] = (byte)dataBytes.Length;
         Buffer.BlockCopy(dataBytes, 0, requestPdu, 6, dataBytes.Length);
 
@@ -496,9 +494,9 @@ public sealed class ModbusTcpDriver : IPlcDriver
         ushort length = (ushort)(1 + pdu.Length);
 
         var adu = new byte[7 + pdu.Length];
-        BinaryPrimitivesWriteUInt16BE(adu, 0, txId);
-        BinaryPrimitivesWriteUInt16BE(adu, 2, protocolId);
-        BinaryPrimitivesWriteUInt16BE(adu, 4, length);
+        WriteUInt16BE(adu, 0, txId);
+        WriteUInt16BE(adu, 2, protocolId);
+        WriteUInt16BE(adu, 4, length);
         adu[6] = state.Settings.UnitId;
         Buffer.BlockCopy(pdu, 0, adu, 7, pdu.Length);
 
@@ -597,7 +595,7 @@ public sealed class ModbusTcpDriver : IPlcDriver
         return (ushort)((buffer[offset] << 8) | buffer[offset + 1]);
     }
 
-    private static void BinaryPrimitivesWriteUInt16BE(byte[] buffer, int offset, ushort value)
+    private static void WriteUInt16BE(byte[] buffer, int offset, ushort value)
     {
         buffer[offset] = (byte)(value >> 8);
         buffer[offset + 1] = (byte)(value & 0xFF);
