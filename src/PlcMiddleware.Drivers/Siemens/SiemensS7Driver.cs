@@ -7,7 +7,7 @@ using PlcMiddleware.Core.Models.Telemetry;
 using PlcMiddleware.Drivers.Common;
 using S7.Net;
 using System.Collections.Concurrent;
-using DS = System.Text.Json.JsonSerializer;
+using System.Text.Json;
 
 namespace PlcMiddleware.Drivers.Siemens;
 
@@ -319,7 +319,7 @@ public class SiemensS7Driver : IPlcDriver
         // from its raw JSON.
         if (driverSettings is System.Text.Json.JsonElement jsonElement)
         {
-            return DS.Deserialize<SiemensDriverSettings>(jsonElement.GetRawText()) 
+            return JsonSerializer.Deserialize<SiemensDriverSettings>(jsonElement.GetRawText()) 
                 ?? new SiemensDriverSettings();
         }
 
