@@ -178,7 +178,7 @@ public static class SiemensDataTypeMapper
     {
         var bytes = System.Text.Encoding.ASCII.GetBytes(value);
         // The header values are clamped to 254 so each fits in one byte. For "AB" the result is
-        // 04? no: the result is 02,02,'A','B', four bytes in total.
+        // 02,02,'A','B', four bytes in total.
         var maxLen = Math.Min(254, value.Length);
         var result = new byte[maxLen + 2];
         result[0] = (byte)maxLen;
