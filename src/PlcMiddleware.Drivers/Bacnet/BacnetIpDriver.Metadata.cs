@@ -47,7 +47,7 @@ public sealed partial class BacnetIpDriver
     private sealed record BacnetTagAddress(string Prefix, BacnetObjectId ObjectId)
     {
         // An object identifier carries the instance in 22 bits; larger numbers cannot be encoded.
-        private const uint MaxInstance = 4_194_303;
+        public const uint MaxInstance = 4_194_303;
 
         public static BacnetTagAddress Parse(string address)
         {

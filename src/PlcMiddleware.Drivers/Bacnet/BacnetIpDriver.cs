@@ -424,7 +424,7 @@ public sealed partial class BacnetIpDriver : IPlcDriver, IBacnetDiagnosticsDrive
         }
 
         // Accepted device instances are 1 to 4194302.
-        if (deviceInstance is 0 or >= 4_194_303)
+        if (deviceInstance is 0 or >= BacnetTagAddress.MaxInstance)
         {
             throw new ArgumentOutOfRangeException(nameof(deviceInstance), "BACnet device instance is out of range.");
         }
